@@ -979,7 +979,7 @@ namespace Photon.SocketServer
                     }
                 case EncryptionModes.DatagramEncryption:
                 case EncryptionModes.DatagramEncryptionGCM:
-                case EncryptionModes.DatagramEncryptionRandomSequence:
+                case EncryptionModes.DatagramEncryptionWithRandomInitialNumbers:
                     {
                         var dec = new Decryptor();
                         dec.Init(this.encryptionData.EncryptionSecret, this.encryptionData.AuthSecret);

@@ -7,7 +7,6 @@ namespace Photon.SocketServer.Peers
 
     using PhotonHostRuntimeInterfaces;
 
-    using ExitGames.Concurrency.Core;
     using ExitGames.Concurrency.Fibers;
 
     using ExitGames.Logging;

@@ -9,7 +9,6 @@ namespace Photon.SocketServer.Peers
 
     using PhotonHostRuntimeInterfaces;
 
-    using ExitGames.Concurrency.Core;
     using ExitGames.Concurrency.Fibers;
 
     using ExitGames.Logging;

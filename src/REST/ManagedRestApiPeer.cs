@@ -5,7 +5,6 @@ namespace Photon.SocketServer.REST
 	using System.Text;
 
 	using Photon.SocketServer.Diagnostics;
-	using Photon.SocketServer.Internal;
 
 	using ExitGames.Concurrency.Fibers;
 	using ExitGames.Logging;

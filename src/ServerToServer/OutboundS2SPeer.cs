@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 
-using ExitGames.Concurrency.Core;
 using ExitGames.Logging;
 
 using Photon.SocketServer.Annotations;

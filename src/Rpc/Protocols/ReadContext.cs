@@ -1,5 +1,4 @@
 using ExitGames.Logging;
-using InboundController = Photon.SocketServer.Rpc.Protocols.IO.Serializers.Controllers.Inbound;
 
 
 namespace Photon.SocketServer.Rpc.Protocols
@@ -11,7 +10,7 @@ namespace Photon.SocketServer.Rpc.Protocols
     {
         public readonly byte[] data;
         public readonly CustomTypeCache PrivateCustomTypeCache;
-        public readonly InboundController.InboundController InboundController;
+        public readonly InboundController InboundController;
 
         public int offset;
 

@@ -1,7 +1,5 @@
 namespace Photon.SocketServer.Rpc.Protocols.GpBinaryByte
 {
-	using Photon.SocketServer.Concurrency;
-
 	using ExitGames.IO;
 
 	/// <summary>

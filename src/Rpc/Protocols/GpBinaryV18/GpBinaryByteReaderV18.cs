@@ -1,5 +1,4 @@
 using ExitGames.Logging;
-using Photon.SocketServer.Numeric;
 using Photon.SocketServer.Rpc.Protocols.GpBinary;
 using System;
 using System.Collections;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.IO;
-using Photon.SocketServer.Rpc.Helpers;
 using Photon.SocketServer.Rpc.ValueTypes;
 
 namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
