@@ -134,7 +134,12 @@ namespace Photon.SocketServer
             this.ApplicationName = applicationName;
             this.ApplicationSink = sink;
 
-            ManagedCorePerformanceCounters.Initialize();
+            // Performance counters exist only on Windows; elsewhere the managers keep their fake counters.
+            if (OperatingSystem.IsWindows())
+            {
+                ManagedCorePerformanceCounters.Initialize();
+            }
+
             if (!ManagedCorePerformanceCounters.isInitialized)
             {
                 log.Info("Performance counters are not available here; fake counters are used");
