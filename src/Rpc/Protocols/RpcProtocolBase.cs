@@ -231,9 +231,26 @@ namespace Photon.SocketServer.Rpc.Protocols
             return dictionary;
         }
 
+        /// <summary>
+        /// Encrypts the init dictionary as InitRequest.DecryptInitDictionary reads it.
+        /// </summary>
         private static byte[] EncryptInitData(byte[] data, EncryptionData encryption)
         {
-            throw new NotImplementedException();
+            switch ((EncryptionModes)encryption.EncryptionMode)
+            {
+                case EncryptionModes.PayloadEncryption:
+                    return new RijndaelCryptoProvider(encryption.EncryptionSecret).Encrypt(data, 0, data.Length);
+
+                case EncryptionModes.DatagramEncryption:
+                case EncryptionModes.DatagramEncryptionGCM:
+                case EncryptionModes.DatagramEncryptionWithRandomInitialNumbers:
+                    var encryptor = new Encryptor();
+                    encryptor.Init(encryption.EncryptionSecret, encryption.AuthSecret);
+                    return encryptor.EncryptBufferWithIV(data, 0, data.Length);
+
+                default:
+                    throw new NotSupportedException($"Encryption mode {(EncryptionModes)encryption.EncryptionMode} is not supported for init data");
+            }
         }
 
         private byte GetInitVersion()
