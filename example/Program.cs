@@ -2,11 +2,13 @@ namespace Example
 {
     using System;
     using System.Collections.Generic;
+    using System.Text;
     using System.Threading;
 
     using ExitGames.Logging;
 
     using Photon.SocketServer;
+    using Photon.SocketServer.REST;
 
     using PhotonHostRuntimeInterfaces;
 
@@ -51,6 +53,7 @@ namespace Example
 
         protected override void Setup()
         {
+            this.AddRestApiRoute("status", new StatusHandler(this));
         }
 
         protected override void TearDown()
@@ -87,11 +90,35 @@ namespace Example
         }
     }
 
+    /// <summary>
+    /// REST route "status": GET answers with the number of connected peers, POST echoes the body.
+    /// </summary>
+    public class StatusHandler : RestRequestHandler
+    {
+        private readonly ExampleApplication application;
+
+        public StatusHandler(ExampleApplication application)
+        {
+            this.application = application;
+        }
+
+        protected override void Get(RestRequest request, IRestRequestContext context)
+        {
+            context.SendResponse($"peers: {this.application.GetPeers().Length}");
+        }
+
+        protected override void Post(RestRequest request, IRestRequestContext context)
+        {
+            var body = request.RequestData;
+            context.SendResponse("posted: " + Encoding.UTF8.GetString(body.Array, body.Offset, body.Count));
+        }
+    }
+
     public static class Program
     {
         /// <summary>
-        /// Usage: Example &lt;port&gt;. Listens for TCP clients on 127.0.0.1:port until Ctrl+C or
-        /// the end of the input.
+        /// Usage: Example &lt;port&gt;. Listens on 127.0.0.1 for TCP clients on port, WebSocket
+        /// clients on port + 1 and REST requests on port + 2, until Ctrl+C or the end of the input.
         /// </summary>
         public static int Main(string[] args)
         {
@@ -105,7 +132,9 @@ namespace Example
             var host = new StandInHost(application, "Example");
             host.Start();
             host.Listen(ListenerType.Tcp, port);
-            Console.WriteLine($"Listening: TCP 127.0.0.1:{port}");
+            host.Listen(ListenerType.WebSocket, (ushort)(port + 1));
+            host.Listen(ListenerType.Rest, (ushort)(port + 2));
+            Console.WriteLine($"Listening on 127.0.0.1: TCP {port}, WebSocket {port + 1}, REST {port + 2}");
 
             var stop = new ManualResetEventSlim();
             Console.CancelKeyPress += (sender, e) =>

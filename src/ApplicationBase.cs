@@ -71,6 +71,17 @@ namespace Photon.SocketServer
             return null;
         }
 
+        /// <summary>
+        /// Registers the handler of the REST requests whose path ends with the route.
+        /// </summary>
+        public void AddRestApiRoute(string route, RestRequestHandler handler)
+        {
+            lock (this.RestApiRoutes)
+            {
+                this.RestApiRoutes[route] = handler;
+            }
+        }
+
         #endregion
 
         #region Methods for the peers
@@ -159,6 +170,12 @@ namespace Photon.SocketServer
 
         void IPhotonApplication.OnInit(IPhotonPeer peer, byte[] data, byte channelCount)
         {
+            if (peer.GetListenerType() == ListenerType.Rest)
+            {
+                ManagedRestApiPeer.Create(this, peer, data);
+                return;
+            }
+
             if (!Protocol.TryParseInitRequest(data, out var initRequest))
             {
                 log.WarnFormat("Failed to parse init request. data:{0}", BitConverter.ToString(data, 0, Math.Min(64, data.Length)));

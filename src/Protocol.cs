@@ -2,7 +2,9 @@ namespace Photon.SocketServer
 {
     using System;
     using System.Collections.Generic;
+    using System.Net;
     using System.Text;
+    using System.Web;
 
     using ExitGames.Logging;
 
@@ -30,6 +32,12 @@ namespace Photon.SocketServer
     /// version (4 bytes), sdk id, platform id, app name length and app name (UTF-8), token length
     /// (2 bytes, big-endian) and token, then the init dictionary as one value (encrypted when the
     /// encryption flag is set).</item>
+    /// <item>HTTP init (WebSocket connections): a request line 'GET /&lt;application id&gt; HTTP/1.1'
+    /// and headers. The protocol is the first ProtocolType name in the Sec-WebSocket-Protocol
+    /// header, Json when there is none. The query parameter init=client marks a client that sends
+    /// its own init request as its first message (a 7-byte header: 251, the message length in 4
+    /// bytes big-endian, 0, 1; then an InitV3 or InitV2 request); without it the server answers at
+    /// once with an InitV2 response.</item>
     /// <item>InitV2 response: header (InitResponse), the RtsInitResponseMessage byte 0, then the
     /// response object as one value when there is one.</item>
     /// <item>InitV3 response: header (InitResponse), then an operation response with operation code
@@ -98,6 +106,10 @@ namespace Photon.SocketServer
 
                 case RtsMagicByte.GpBinaryV2:
                     return TryParseInitV2Request(data, out initRequest);
+
+                case RtsMagicByte.Initv2Get:
+                case RtsMagicByte.Initv2Post:
+                    return TryParseHttpInitRequest(data, out initRequest);
 
                 default:
                     return false;
@@ -181,6 +193,68 @@ namespace Photon.SocketServer
 
             initRequest = new InitRequest(initMessage.ApplicationId, initMessage.ClientVersion, protocol, null, null, initObject, initMessage.SdkId, initMessage.UsingIPv6, initMessage.ClientUsingDebugLib);
             return true;
+        }
+
+        private static bool TryParseHttpInitRequest(byte[] data, out InitRequest initRequest)
+        {
+            initRequest = null;
+            var text = Encoding.ASCII.GetString(data);
+            var headerEnd = text.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+            var lines = text.Substring(0, Math.Max(0, headerEnd)).Split("\r\n");
+            var requestLine = lines[0].Split(' ');
+            if (headerEnd < 0 || requestLine.Length != 3)
+            {
+                return false;
+            }
+
+            var headers = new WebHeaderCollection();
+            for (var i = 1; i < lines.Length; i++)
+            {
+                var colon = lines[i].IndexOf(':');
+                if (colon <= 0)
+                {
+                    return false;
+                }
+
+                headers.Add(lines[i].Substring(0, colon).Trim(), lines[i].Substring(colon + 1).Trim());
+            }
+
+            if (!Uri.TryCreate("http://" + (headers["Host"] ?? "localhost") + requestLine[1], UriKind.Absolute, out var uri))
+            {
+                return false;
+            }
+
+            var protocol = GetProtocolByName(headers["Sec-WebSocket-Protocol"]);
+            if (protocol == null)
+            {
+                log.WarnFormat("No known protocol in HTTP init request: '{0}'", headers["Sec-WebSocket-Protocol"]);
+                return false;
+            }
+
+            LogUsedProtocol(protocol.ProtocolType, "http");
+            initRequest = new InitRequest(uri.AbsolutePath.Trim('/'), new Version(0, 0), protocol, uri, headers, null, 0, false, false)
+            {
+                WebSocketExpectInitRequest = HttpUtility.ParseQueryString(uri.Query)["init"] == "client",
+            };
+            return true;
+        }
+
+        private static IRpcProtocol GetProtocolByName(string subProtocols)
+        {
+            if (string.IsNullOrWhiteSpace(subProtocols))
+            {
+                subProtocols = nameof(ProtocolType.Json);
+            }
+
+            foreach (var name in subProtocols.Split(','))
+            {
+                if (Enum.TryParse(name.Trim(), out ProtocolType protocolType) && protocols.TryGetValue(protocolType, out var protocol))
+                {
+                    return protocol;
+                }
+            }
+
+            return null;
         }
 
         private static IRpcProtocol GetProtocolByInitVersion(int initVersion)
