@@ -254,6 +254,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
                 {
                     log.Debug(errorMsg);
                 }
+                return false;
             }
             errorMsg = string.Empty;
             return true;

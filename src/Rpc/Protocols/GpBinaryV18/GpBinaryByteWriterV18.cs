@@ -1032,6 +1032,8 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
                 keyWriteDelegate(ref context, entry.Key, depth + 1);
                 valueWriteDelegate(ref context, entry.Value, depth + 1);
             }
+
+            context.CustomTypeInfo = null;
         }
 
         private static void WriteDictionary(ref WriteContext context, object dict, int depth)
@@ -1160,6 +1162,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
 
                     context.ValueType = genericTypeArguments[1];
                     context.CustomTypeInfo = customTypeInfo;
+                    context.writeCustomTypeId = false;
                     valueWriteDelegate = WriteCustomTypeNoTypeInfo;
                     return;
                 }
