@@ -2,6 +2,7 @@ namespace Example
 {
     using System;
     using System.Collections.Generic;
+    using System.Net;
     using System.Text;
     using System.Threading;
 
@@ -9,6 +10,7 @@ namespace Example
 
     using Photon.SocketServer;
     using Photon.SocketServer.REST;
+    using Photon.SocketServer.ServerToServer;
 
     using PhotonHostRuntimeInterfaces;
 
@@ -22,6 +24,11 @@ namespace Example
         private static readonly ILogger log = LogManager.GetCurrentClassLogger();
 
         private readonly List<ExamplePeer> peers = new List<ExamplePeer>();
+
+        /// <summary>
+        /// The port of another running instance to link to, or 0.
+        /// </summary>
+        public ushort ConnectPort { get; set; }
 
         public ExamplePeer[] GetPeers()
         {
@@ -54,6 +61,10 @@ namespace Example
         protected override void Setup()
         {
             this.AddRestApiRoute("status", new StatusHandler(this));
+            if (this.ConnectPort != 0)
+            {
+                new ExampleOutboundPeer(this).ConnectTcp(new IPEndPoint(IPAddress.Loopback, this.ConnectPort), "Example", "linked from " + this.ApplicationName);
+            }
         }
 
         protected override void TearDown()
@@ -91,6 +102,50 @@ namespace Example
     }
 
     /// <summary>
+    /// Link to another instance: once established it sends operation 1, which the other instance
+    /// answers and broadcasts; it logs what comes back.
+    /// </summary>
+    public class ExampleOutboundPeer : OutboundS2SPeer
+    {
+        private static readonly ILogger log = LogManager.GetCurrentClassLogger();
+
+        public ExampleOutboundPeer(ApplicationBase application)
+            : base(application)
+        {
+        }
+
+        protected override void OnConnectionEstablished(object responseObject)
+        {
+            log.InfoFormat("Link established, response object: {0}", responseObject);
+            this.SendOperationRequest(new OperationRequest(ExamplePeer.BroadcastOperationCode, new Dictionary<byte, object> { { 1, "hello over the link" } }), new SendParameters());
+        }
+
+        protected override void OnConnectionFailed(int errorCode, string errorMessage)
+        {
+            log.InfoFormat("Link failed: {0} {1}", errorCode, errorMessage);
+        }
+
+        protected override void OnOperationResponse(OperationResponse operationResponse, SendParameters sendParameters)
+        {
+            log.InfoFormat("Link response: operation {0}, return code {1}, parameter 1: {2}", operationResponse.OperationCode, operationResponse.ReturnCode, operationResponse.Parameters?[1]);
+        }
+
+        protected override void OnEvent(IEventData eventData, SendParameters sendParameters)
+        {
+            log.InfoFormat("Link event: {0}, parameter 1: {1}", eventData.Code, eventData.Parameters?[1]);
+        }
+
+        protected override void OnOperationRequest(OperationRequest operationRequest, SendParameters sendParameters)
+        {
+        }
+
+        protected override void OnDisconnect(DisconnectReason reasonCode, string reasonDetail)
+        {
+            log.InfoFormat("Link closed: {0}", reasonCode);
+        }
+    }
+
+    /// <summary>
     /// REST route "status": GET answers with the number of connected peers, POST echoes the body.
     /// </summary>
     public class StatusHandler : RestRequestHandler
@@ -119,16 +174,19 @@ namespace Example
         /// <summary>
         /// Usage: Example &lt;port&gt;. Listens on 127.0.0.1 for TCP clients on port, WebSocket
         /// clients on port + 1 and REST requests on port + 2, until Ctrl+C or the end of the input.
+        /// With --connect &lt;port&gt; it links to the instance listening on that port.
         /// </summary>
         public static int Main(string[] args)
         {
-            if (args.Length < 1 || !ushort.TryParse(args[0], out var port))
+            ushort connectPort = 0;
+            if (args.Length < 1 || !ushort.TryParse(args[0], out var port)
+                || (args.Length == 3 && (args[1] != "--connect" || !ushort.TryParse(args[2], out connectPort))))
             {
-                Console.Error.WriteLine("usage: Example <port>");
+                Console.Error.WriteLine("usage: Example <port> [--connect <port>]");
                 return 1;
             }
 
-            var application = new ExampleApplication();
+            var application = new ExampleApplication { ConnectPort = connectPort };
             var host = new StandInHost(application, "Example");
             host.Start();
             host.Listen(ListenerType.Tcp, port);

@@ -208,12 +208,16 @@ namespace Photon.SocketServer
 
         void IPhotonApplication.OnOutboundConnectionEstablished(IPhotonPeer peer, byte[] data, object userData)
         {
-            throw new NotImplementedException();
+            if (userData is OutboundS2SPeer outboundPeer)
+            {
+                peer.SetUserData(new ManagedPeer(peer, outboundPeer));
+                outboundPeer.OnOutboundConnectionEstablished(peer, data, userData);
+            }
         }
 
         void IPhotonApplication.OnOutboundConnectionFailed(IPhotonPeer peer, object userData, int errorCode, string errorMessage)
         {
-            throw new NotImplementedException();
+            (userData as OutboundS2SPeer)?.OnOutboundConnectionFailed(peer, userData, errorCode, errorMessage);
         }
 
         #endregion

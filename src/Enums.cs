@@ -22,6 +22,11 @@ namespace Photon.SocketServer
     {
         Ok = 0,
         Disconnected = 1,
+
+        /// <summary>
+        /// An encrypted send before the peer has an encryption key.
+        /// </summary>
+        EncryptionNotSupported = 2,
     }
 
     public enum ConnectionState

@@ -8,8 +8,10 @@ namespace Photon.SocketServer
     using ExitGames.Logging;
 
     using Photon.SocketServer.Diagnostics;
+    using Photon.SocketServer.Operations;
     using Photon.SocketServer.Rpc;
     using Photon.SocketServer.Rpc.Protocols;
+    using Photon.SocketServer.Security;
 
     using PhotonHostRuntimeInterfaces;
 
@@ -131,6 +133,11 @@ namespace Photon.SocketServer
         /// How often the disconnect of the current connection was reported; OnDisconnect runs on the first.
         /// </summary>
         protected int OnDiconnectCount { get; set; }
+
+        /// <summary>
+        /// The cipher of encrypted messages, set by the key exchange; null before it.
+        /// </summary>
+        internal ICryptoProvider CryptoProvider { get; set; }
 
         #endregion
 
@@ -263,10 +270,27 @@ namespace Photon.SocketServer
             }
 
             int offset = header.SizeInBytes;
+            if (header.IsEncrypted)
+            {
+                data = this.CryptoProvider?.Decrypt(data, offset, data.Length - offset);
+                if (data == null)
+                {
+                    log.Warn(limitsLogGuard, $"Refused an encrypted message that cannot be decrypted; encryption initialized: {this.CryptoProvider != null}. p:{this}");
+                    return;
+                }
+
+                offset = 0;
+                sendParameters.Encrypted = true;
+            }
+
             switch (header.MessageType)
             {
                 case RtsMessageType.Operation:
                     this.HandleOperationRequest(data, offset, sendParameters);
+                    break;
+
+                case RtsMessageType.InternalOperationRequest:
+                    this.HandleInternalOperationRequest(data, offset, sendParameters);
                     break;
 
                 case RtsMessageType.Message:
@@ -323,10 +347,27 @@ namespace Photon.SocketServer
         }
 
         /// <summary>
-        /// Sends a serialized message on the native peer.
+        /// Sends a serialized message on the native peer. An encrypted send encrypts what follows
+        /// the header and sets the header's encryption bit (bit 7 of its second byte).
         /// </summary>
         internal SendResult SendData(byte[] data, SendParameters sendParameters)
         {
+            if (sendParameters.Encrypted)
+            {
+                if (this.CryptoProvider == null)
+                {
+                    return SendResult.EncryptionNotSupported;
+                }
+
+                var headerSize = this.Protocol.HeaderSize;
+                var encrypted = this.CryptoProvider.Encrypt(data, headerSize, data.Length - headerSize);
+                var message = new byte[headerSize + encrypted.Length];
+                Buffer.BlockCopy(data, 0, message, 0, headerSize);
+                Buffer.BlockCopy(encrypted, 0, message, headerSize, encrypted.Length);
+                message[1] |= 0x80;
+                data = message;
+            }
+
             var result = this.UnmanagedPeer.Send(data, SendParameters.ToMessageReliability(sendParameters.DeliveryMode), sendParameters.ChannelId, this.Protocol.MessageContentType);
             if (sendParameters.Flush)
             {
@@ -411,6 +452,58 @@ namespace Photon.SocketServer
             }
 
             this.OnOperationRequest(request, sendParameters);
+        }
+
+        /// <summary>
+        /// Answers the internal operations: the key exchange (the peer keeps the derived cipher) and
+        /// ping (the client's time stamp with the server's).
+        /// </summary>
+        private void HandleInternalOperationRequest(byte[] data, int offset, SendParameters sendParameters)
+        {
+            var setup = new SerializeSetup(this.privateCustomTypeCache, this.privateInboundController);
+            if (!this.Protocol.TryParseOperationRequest(data, offset, setup, out var request, out _, out var errorMsg))
+            {
+                log.Warn(limitsLogGuard, $"Failed to parse internal operation request. msg:{errorMsg}, p:{this}");
+                return;
+            }
+
+            OperationResponse Error(string message) => new OperationResponse(request.OperationCode) { ReturnCode = ErrorCode.InvalidOperationParameter, DebugMessage = message };
+            OperationResponse response;
+            switch ((InternalOperationCodes)request.OperationCode)
+            {
+                case InternalOperationCodes.InitEncryption:
+                    var initEncryption = new InitEncryptionRequest(this.Protocol, request);
+                    response = !initEncryption.IsValid ? Error(initEncryption.GetErrorMessage()) : this.InitEncryption(initEncryption) ?? Error("Invalid client key");
+                    break;
+
+                case InternalOperationCodes.Ping:
+                    var ping = new PingRequest(this.Protocol, request);
+                    response = ping.IsValid ? new OperationResponse(request.OperationCode, new PingResponse(ping.ClientTimeStamp, Environment.TickCount)) : Error(ping.GetErrorMessage());
+                    break;
+
+                default:
+                    response = Error($"Unknown internal operation {request.OperationCode}");
+                    break;
+            }
+
+            this.SendData(this.Protocol.SerializeInternalOperationResponse(response, setup), sendParameters);
+        }
+
+        /// <summary>
+        /// Derives the key from the client's key; null when the client key is invalid.
+        /// </summary>
+        private OperationResponse InitEncryption(InitEncryptionRequest request)
+        {
+            using (var keyExchange = new DiffieHellmanKeyExchange())
+            {
+                if (!keyExchange.DeriveSharedKey(request.ClientKey))
+                {
+                    return null;
+                }
+
+                this.CryptoProvider = keyExchange.GetCryptoProvider((EncryptionMethod)request.Mode);
+                return new OperationResponse(request.Code, new InitEncryptionResponse { ServerKey = keyExchange.PublicKey });
+            }
         }
 
         /// <summary>

@@ -10,7 +10,9 @@ namespace Photon.SocketServer
 
     using Photon.SocketServer.Rpc;
     using Photon.SocketServer.Rpc.Protocols;
+    using Photon.SocketServer.Rpc.Protocols.GpBinaryByte;
     using Photon.SocketServer.Rpc.Protocols.GpBinaryV18;
+    using Photon.SocketServer.Rpc.Protocols.Json;
 
     /// <summary>
     /// The protocols and the parsing of init messages.
@@ -51,7 +53,9 @@ namespace Photon.SocketServer
 
         private static readonly Dictionary<ProtocolType, IRpcProtocol> protocols = new Dictionary<ProtocolType, IRpcProtocol>
         {
+            { ProtocolType.GpBinaryV16, GpBinaryByteProtocolV16.Instance },
             { ProtocolType.GpBinaryV18, GpBinaryByteProtocolV18.Instance },
+            { ProtocolType.Json, JsonProtocol.Instance },
         };
 
         /// <summary>
@@ -61,9 +65,9 @@ namespace Photon.SocketServer
 
         public static IRpcProtocol GpBinaryV18 => GpBinaryByteProtocolV18.Instance;
 
-        public static IRpcProtocol GpBinaryV162 => throw new NotImplementedException();
+        public static IRpcProtocol GpBinaryV162 => GpBinaryByteProtocolV16.Instance;
 
-        public static IRpcProtocol Json => throw new NotImplementedException();
+        public static IRpcProtocol Json => JsonProtocol.Instance;
 
         /// <summary>
         /// The limits that apply to peers that set none of their own.

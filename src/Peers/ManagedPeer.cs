@@ -292,7 +292,8 @@ namespace Photon.SocketServer.Peers
                 return true;
             }
 
-            return this.Peer.ConnectionState == ConnectionState.Initializing || this.Peer.ConnectionState == ConnectionState.Connected;
+            return this.Peer.ConnectionState == ConnectionState.Initializing || this.Peer.ConnectionState == ConnectionState.Connected
+                || this.Peer.ConnectionState == ConnectionState.Connecting;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
