@@ -86,6 +86,7 @@ namespace Photon.SocketServer.Tests
                 longAppName,
                 protocol.SerializeInitRequestV3("App", new Version(3, 0), 1, 1, false),
                 protocol.SerializeInitRequestV3("App", new Version(2, 0), 1, 1, false),
+                protocol.SerializeInitRequestV3("App", new Version(1, 0), 1, 1, false, null, new byte[] { 1 }),
             };
 
             var clients = requests.Select(r => new TestClient(app.Port)).ToArray();
@@ -95,9 +96,10 @@ namespace Photon.SocketServer.Tests
                 clients[i].Send(requests[i]);
             }
 
-            var codes = clients.Select(c => c.ReceiveDisconnectMessage().Code).ToArray();
+            var messages = clients.Select(c => c.ReceiveDisconnectMessage()).ToArray();
             Assert.True(DateTime.UtcNow - start >= TimeSpan.FromMilliseconds(900));
-            Assert.Equal(new short[] { ErrorCode.InvalidOperationParameter, ErrorCode.InvalidOperationParameter, 0, -7 }, codes);
+            Assert.Equal(new short[] { ErrorCode.InvalidOperationParameter, ErrorCode.InvalidOperationParameter, 0, -7, ErrorCode.InvalidOperationParameter }, messages.Select(m => m.Code));
+            Assert.Contains("does not accept", messages[4].Message);
             Assert.All(clients, c => Assert.Null(c.Receive()));
         }
 

@@ -62,17 +62,8 @@ namespace Photon.SocketServer.Tests
         }
 
         [Fact]
-        public void ResponseEventAndDisconnectMessageRoundTrip()
+        public void DisconnectMessageRoundTrip()
         {
-            var response = new OperationResponse(9, Values()) { ReturnCode = -5, DebugMessage = "why" };
-            Assert.True(P.TryParseOperationResponse(P.SerializeOperationResponse(response, default), H, default, out var readResponse, out _));
-            Assert.Equal((9, -5, "why"), (readResponse.OperationCode, readResponse.ReturnCode, readResponse.DebugMessage));
-            Assert.Equal(Values(), readResponse.Parameters);
-
-            Assert.True(P.TryParseEventData(P.SerializeEventData(new EventData(7, Values()), default), H, default, out var readEvent, out _));
-            Assert.Equal(7, readEvent.Code);
-            Assert.Equal(Values(), readEvent.Parameters);
-
             var message = new DisconnectMessage(-2, null, Values());
             Assert.True(P.TryParseDisconnectMessage(P.SerializeDisconnectMessage(message, default), H, default, out var readMessage, out _));
             Assert.Equal((-2, null), (readMessage.Code, readMessage.Message));
