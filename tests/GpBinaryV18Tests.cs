@@ -163,8 +163,11 @@ namespace Photon.SocketServer.Tests
                 Protocol.AllowRawCustomValues = allowRaw;
             }
 
-            var request = V18.SerializeOperationRequest(new OperationRequest(1, new Dictionary<byte, object> { [0] = new byte[] { 1, 2, 3 } }), default);
-            Assert.False(V18.TryParseOperationRequest(request[..^1], 2, default, out _, out _, out _));
+            foreach (var value in new object[] { new byte[] { 1, 2, 3 }, new[] { new Dictionary<byte, string> { { 1, "a" } } } })
+            {
+                var request = V18.SerializeOperationRequest(new OperationRequest(1, new Dictionary<byte, object> { [0] = value }), default);
+                Assert.False(V18.TryParseOperationRequest(request[..^1], 2, default, out _, out _, out _));
+            }
         }
     }
 }

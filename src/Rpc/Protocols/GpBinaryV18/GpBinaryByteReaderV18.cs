@@ -1638,7 +1638,10 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             {
                 var start = context.offset;
                 array[i] = (IDictionary)Activator.CreateInstance(dictionaryType);
-                ReadDictionaryElements(ref context, keyReadDelegate, valueReadDelegate, array[i], out errorMsg, depth);
+                if (!ReadDictionaryElements(ref context, keyReadDelegate, valueReadDelegate, array[i], out errorMsg, depth))
+                {
+                    return false;
+                }
                 if (collectSubTypesMetaData)
                 {
                     context.ParamMetaData.SubtypeMetaData.Add(i, new KeyValuePair<int, int>(0, context.offset - start));
