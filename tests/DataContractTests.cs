@@ -20,7 +20,7 @@ namespace Photon.SocketServer.Tests
             public string Name { get; set; }
 
             [DataMember(Code = 2)]
-            public int Count;
+            public int Count = -1;
 
             [DataMember(Code = 3, IsOptional = true)]
             public byte[] Token { get; set; }
