@@ -185,6 +185,26 @@ namespace Photon.SocketServer.Tests
         }
 
         [Fact]
+        public void MessagesReachTheHandlerUnlessBlocked()
+        {
+            var blocked = new InboundController();
+            blocked.SetupMessagesLimits(MessagesLimits.BlockMessages());
+            using var app = new TestApplication(r => new TestPeer(r) { PrivateInboundController = r.ApplicationId == "Blocked" ? blocked : Protocol.InboundController });
+            using var client = TestClient.ConnectV3(app.Port);
+
+            client.Send(client.Protocol.SerializeMessage("ping", default(SerializeSetup)));
+            var data = client.Receive(RtsMessageType.Message);
+            Assert.True(client.Protocol.TryParse(data, 2, data.Length - 2, out var message, out _, default(SerializeSetup)));
+            Assert.Equal("ping", message);
+
+            using var blockedClient = new TestClient(app.Port);
+            blockedClient.Send(blockedClient.Protocol.SerializeInitRequestV3("Blocked", new Version(1, 0), 1, 1, false));
+            blockedClient.ReceiveInitV3Response();
+            blockedClient.Send(blockedClient.Protocol.SerializeMessage("ping", default(SerializeSetup)));
+            Assert.Equal(-42, blockedClient.ReceiveDisconnectMessage().Code);
+        }
+
+        [Fact]
         public void DisconnectsFromClientAndServer()
         {
             using var app = new TestApplication();

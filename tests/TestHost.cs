@@ -104,6 +104,11 @@ namespace Photon.SocketServer.Tests
             this.SendOperationResponse(new OperationResponse(operationRequest.OperationCode, operationRequest.Parameters), sendParameters);
         }
 
+        protected override void OnMessage(object message, SendParameters sendParameters)
+        {
+            this.SendMessage(message, sendParameters);
+        }
+
         protected override void OnDisconnect(DisconnectReason reasonCode, string reasonDetail)
         {
             Interlocked.Increment(ref this.DisconnectCalls);
