@@ -81,13 +81,9 @@ namespace Photon.SocketServer
 
         public ConnectionState ConnectionState { get; protected set; }
 
-        public bool Connected => this.ConnectionState == ConnectionState.Connected;
-
         public IRpcProtocol Protocol { get; protected set; }
 
         public Version ClientVersion { get; protected set; }
-
-        public int ConnectionId => this.UnmanagedPeer.GetConnectionID();
 
         public NetworkProtocolType NetworkProtocol => PeerTypeToNetworkProtocolType(this.UnmanagedPeer.GetPeerType());
 
