@@ -727,27 +727,21 @@ namespace Photon.SocketServer
         #region Methods
 
         /// <summary>
-        /// The app id check comes first. Non-V3 requests are accepted once it passes, and only V3
-        /// requests parse the raw init bytes.
+        /// V3 requests parse the raw init bytes first, which hold the app id; the app id check
+        /// follows for every request.
         /// </summary>
         internal bool HandleInitRequest(ApplicationBase application)
         {
-            if (!this.ValidateAppId())
+            if (this.IsInitV3Used && !this.HandleInitRequestV3(application))
             {
                 return false;
             }
 
-            if (!this.IsInitV3Used)
-            {
-                return true;
-            }
-
-            return this.HandleInitRequestV3(application);
+            return this.ValidateAppId();
         }
 
         /// <summary>
-        /// An empty or null id passes. A request built from raw init bytes has an empty id at this
-        /// point.
+        /// An empty or null id passes.
         /// </summary>
         private bool ValidateAppId()
         {

@@ -83,6 +83,7 @@ namespace Photon.SocketServer.Tests
             var requests = new[]
             {
                 protocol.SerializeInitRequest("bad!id", new Version(1, 0)),
+                protocol.SerializeInitRequestV3("bad app!", new Version(1, 0), 1, 1, false),
                 longAppName,
                 protocol.SerializeInitRequestV3("App", new Version(3, 0), 1, 1, false),
                 protocol.SerializeInitRequestV3("App", new Version(2, 0), 1, 1, false),
@@ -98,8 +99,8 @@ namespace Photon.SocketServer.Tests
 
             var messages = clients.Select(c => c.ReceiveDisconnectMessage()).ToArray();
             Assert.True(DateTime.UtcNow - start >= TimeSpan.FromMilliseconds(900));
-            Assert.Equal(new short[] { ErrorCode.InvalidOperationParameter, ErrorCode.InvalidOperationParameter, 0, -7, ErrorCode.InvalidOperationParameter }, messages.Select(m => m.Code));
-            Assert.Contains("does not accept", messages[4].Message);
+            Assert.Equal(new short[] { ErrorCode.InvalidOperationParameter, ErrorCode.InvalidOperationParameter, ErrorCode.InvalidOperationParameter, 0, -7, ErrorCode.InvalidOperationParameter }, messages.Select(m => m.Code));
+            Assert.Contains("does not accept", messages[5].Message);
             Assert.All(clients, c => Assert.Null(c.Receive()));
         }
 

@@ -63,9 +63,13 @@ namespace Photon.SocketServer.Tests
             Assert.Equal("established welcome ", webSocket.Next());
             Assert.Equal(NetworkProtocolType.WebSocket, webSocket.NetworkProtocol);
 
+            PhotonSettings.Default.S2S.UseInitV3 = true;
             var webRtc = new TestOutboundPeer(local);
-            Assert.True(webRtc.ConnectToServerWebRTC(EndPoint(remote.Port), "TestApp", null, Protocol.GpBinaryV18));
+            PhotonSettings.Default.S2S.UseInitV3 = false;
+            Assert.True(webRtc.ConnectToServerWebRTC(EndPoint(remote.Port), "S2sRemote", null, Protocol.GpBinaryV18));
             Assert.Equal("established welcome ", webRtc.Next());
+            Assert.Equal(ConnectionState.Connected, webRtc.ConnectionState);
+            Assert.Equal("S2sRemote", remote.LastInitRequest.ApplicationId);
 
             foreach (var connect in new Action<TestOutboundPeer>[]
             {

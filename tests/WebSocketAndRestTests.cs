@@ -84,6 +84,7 @@ namespace Photon.SocketServer.Tests
 
             Assert.Equal("status ok", Request("GET /status HTTP/1.1\r\nHost: localhost\r\n\r\n"));
             Assert.Equal("posted hello", Request("POST /status HTTP/1.1\r\nHost: localhost\r\n\r\nhello"));
+            Assert.Equal("posted ", Request("POST /status HTTP/1.1\r\nHost: localhost\r\nContent-Length: 0\r\n\r\n"));
             Assert.Equal("404, NotFound", Request("GET /other HTTP/1.1\r\nHost: localhost\r\n\r\n"));
             Assert.Equal("404, Not found", Request("PUT /status HTTP/1.1\r\nHost: localhost\r\n\r\n"));
             Assert.Null(Request("GET /status HTTP/1.1\r\nHost: localhost\r\nHost: localhost\r\n\r\n"));

@@ -55,9 +55,7 @@ namespace Photon.SocketServer.Diagnostics
                 {
                     if (log.IsInfoEnabled)
                     {
-                        // The arguments are passed as (expected, actual) into "wrong type {1},
-                        // expected {2}", so the printed values appear swapped.
-                        log.InfoFormat("PerformanceCounter {0} has wrong type {1}, expected {2}. Counters and will be recreated", expectedCounter.CounterName, expectedCounter.CounterType, counter.CounterType);
+                        log.InfoFormat("PerformanceCounter {0} has wrong type {1}, expected {2}. Counters and will be recreated", expectedCounter.CounterName, counter.CounterType, expectedCounter.CounterType);
                     }
 
                     return false;

@@ -121,12 +121,7 @@ namespace Photon.SocketServer.REST
 				{
 					validHeaderEnd = true;
 					headerEndIndex = i;
-					// When nothing follows the blank line, dataOffset stays 0.
-					if (i + 4 < data.Length)
-					{
-						dataOffset = i + 4;
-					}
-
+					dataOffset = i + 4;
 					break;
 				}
 			}

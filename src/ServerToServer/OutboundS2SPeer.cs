@@ -797,7 +797,7 @@ namespace Photon.SocketServer.ServerToServer
 					log.Debug("OnOutboundConnectionEstablished - WebRTCListener: sending init request");
 				}
 
-				var requestBytes = this.Protocol.SerializeInitRequest(this.application.ApplicationName, this.ClientVersion);
+				var requestBytes = this.Protocol.SerializeInitRequest(this.appId, this.ClientVersion);
 				var sendResult = photonPeer.Send(requestBytes, MessageReliablity.Reliable, 0, MessageContentType.Binary);
 				if (sendResult != SendResults.Ok)
 				{
@@ -1013,9 +1013,9 @@ namespace Photon.SocketServer.ServerToServer
 				return;
 			}
 
-			// V2 and WebSocket connections mark Connected unconditionally before parsing the
-			// response.
-			if (!this.useV3Init || this.NetworkProtocol == NetworkProtocolType.WebSocket)
+			// V2, WebSocket and WebRTC connections mark Connected unconditionally before parsing
+			// the response; WebRTC always sends the plain init request.
+			if (!this.useV3Init || this.NetworkProtocol == NetworkProtocolType.WebSocket || this.NetworkProtocol == NetworkProtocolType.WebRTC)
 			{
 				// use lock to ensure consistency between threads
 				lock (this.SyncRoot)
