@@ -126,6 +126,11 @@ namespace Photon.SocketServer
         protected object SyncRoot => this.syncRoot;
 
         /// <summary>
+        /// The peer's custom types and limits, for serializing and parsing its messages.
+        /// </summary>
+        private protected SerializeSetup SerializeSetup => new SerializeSetup(this.privateCustomTypeCache, this.privateInboundController);
+
+        /// <summary>
         /// How often the disconnect of the current connection was reported; OnDisconnect runs on the first.
         /// </summary>
         protected int OnDiconnectCount { get; set; }
@@ -141,19 +146,19 @@ namespace Photon.SocketServer
 
         public SendResult SendOperationResponse(OperationResponse operationResponse, SendParameters sendParameters)
         {
-            var data = this.Protocol.SerializeOperationResponse(operationResponse, new SerializeSetup(this.privateCustomTypeCache, this.privateInboundController));
+            var data = this.Protocol.SerializeOperationResponse(operationResponse, this.SerializeSetup);
             return this.SendData(data, sendParameters);
         }
 
         public SendResult SendEvent(IEventData eventData, SendParameters sendParameters)
         {
-            var data = eventData.Serialize(this.Protocol, new SerializeSetup(this.privateCustomTypeCache, this.privateInboundController));
+            var data = eventData.Serialize(this.Protocol, this.SerializeSetup);
             return this.SendData(data, sendParameters);
         }
 
         public SendResult SendMessage(object message, SendParameters sendParameters)
         {
-            var data = this.Protocol.SerializeMessage(message, new SerializeSetup(this.privateCustomTypeCache, this.privateInboundController));
+            var data = this.Protocol.SerializeMessage(message, this.SerializeSetup);
             return this.SendData(data, sendParameters);
         }
 
@@ -171,7 +176,7 @@ namespace Photon.SocketServer
         public void Disconnect(int errorCode, string errorMessage = "", Dictionary<byte, object> parameters = null)
         {
             var message = new DisconnectMessage((short)errorCode, errorMessage, parameters);
-            this.SendData(this.Protocol.SerializeDisconnectMessage(message, new SerializeSetup(this.privateCustomTypeCache, this.privateInboundController)), new SendParameters());
+            this.SendData(this.Protocol.SerializeDisconnectMessage(message, this.SerializeSetup), new SendParameters());
             this.Disconnect();
         }
 
@@ -244,10 +249,9 @@ namespace Photon.SocketServer
         /// </summary>
         internal void Initialize(InitRequest initRequest)
         {
-            var setup = new SerializeSetup(this.privateCustomTypeCache, this.privateInboundController);
             var data = initRequest.IsInitV3Used
-                ? this.Protocol.SerializeInitV3Response(initRequest.InitResponse, setup)
-                : this.Protocol.SerializeInitResponse(initRequest.ResponseObject, setup);
+                ? this.Protocol.SerializeInitV3Response(initRequest.InitResponse, this.SerializeSetup)
+                : this.Protocol.SerializeInitResponse(initRequest.ResponseObject, this.SerializeSetup);
 
             lock (this.syncRoot)
             {
@@ -424,7 +428,7 @@ namespace Photon.SocketServer
         private void HandleOperationRequest(byte[] data, int offset, SendParameters sendParameters)
         {
             var controller = this.privateInboundController;
-            if (!this.Protocol.TryParseOperationRequest(data, offset, new SerializeSetup(this.privateCustomTypeCache, controller), out var request, out var errorCode, out var errorMsg))
+            if (!this.Protocol.TryParseOperationRequest(data, offset, this.SerializeSetup, out var request, out var errorCode, out var errorMsg))
             {
                 log.Warn(limitsLogGuard, $"Failed to parse operation request. code:{errorCode}, msg:{errorMsg}, p:{this}");
                 this.SendOperationResponse(new OperationResponse(request?.OperationCode ?? 0) { ReturnCode = errorCode != 0 ? errorCode : ErrorCode.InvalidOperationParameter, DebugMessage = errorMsg }, sendParameters);
@@ -456,8 +460,7 @@ namespace Photon.SocketServer
         /// </summary>
         private void HandleInternalOperationRequest(byte[] data, int offset, SendParameters sendParameters)
         {
-            var setup = new SerializeSetup(this.privateCustomTypeCache, this.privateInboundController);
-            if (!this.Protocol.TryParseOperationRequest(data, offset, setup, out var request, out _, out var errorMsg))
+            if (!this.Protocol.TryParseOperationRequest(data, offset, this.SerializeSetup, out var request, out _, out var errorMsg))
             {
                 log.Warn(limitsLogGuard, $"Failed to parse internal operation request. msg:{errorMsg}, p:{this}");
                 return;
@@ -482,7 +485,7 @@ namespace Photon.SocketServer
                     break;
             }
 
-            this.SendData(this.Protocol.SerializeInternalOperationResponse(response, setup), sendParameters);
+            this.SendData(this.Protocol.SerializeInternalOperationResponse(response, this.SerializeSetup), sendParameters);
         }
 
         /// <summary>
@@ -528,7 +531,7 @@ namespace Photon.SocketServer
                 Buffer.BlockCopy(data, offset, raw, 0, raw.Length);
                 message = raw;
             }
-            else if (!this.Protocol.TryParse(data, offset, data.Length - offset, out message, out errorMsg, new SerializeSetup(this.privateCustomTypeCache, controller)))
+            else if (!this.Protocol.TryParse(data, offset, data.Length - offset, out message, out errorMsg, this.SerializeSetup))
             {
                 log.Warn(limitsLogGuard, $"Failed to parse message. msg:{errorMsg}, p:{this}");
                 return;

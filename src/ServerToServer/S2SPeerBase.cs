@@ -43,7 +43,7 @@ namespace Photon.SocketServer.ServerToServer
 
         public SendResult SendOperationRequest(OperationRequest operationRequest, SendParameters sendParameters)
         {
-            var data = this.Protocol.SerializeOperationRequest(operationRequest, new SerializeSetup(this.privateCustomTypeCache, this.PrivateInboundController));
+            var data = this.Protocol.SerializeOperationRequest(operationRequest, this.SerializeSetup);
             return this.SendData(data, sendParameters);
         }
 
@@ -69,12 +69,11 @@ namespace Photon.SocketServer.ServerToServer
 
         internal override void OnReceiveMessage(RtsMessageType messageType, byte[] data, int offset, SendParameters sendParameters)
         {
-            var setup = new SerializeSetup(this.privateCustomTypeCache, this.PrivateInboundController);
             string errorMsg;
             switch (messageType)
             {
                 case RtsMessageType.OperationResponse:
-                    if (this.Protocol.TryParseOperationResponse(data, offset, setup, out var operationResponse, out errorMsg))
+                    if (this.Protocol.TryParseOperationResponse(data, offset, this.SerializeSetup, out var operationResponse, out errorMsg))
                     {
                         this.OnOperationResponse(operationResponse, sendParameters);
                         return;
@@ -83,7 +82,7 @@ namespace Photon.SocketServer.ServerToServer
                     break;
 
                 case RtsMessageType.Event:
-                    if (this.Protocol.TryParseEventData(data, offset, setup, out var eventData, out errorMsg))
+                    if (this.Protocol.TryParseEventData(data, offset, this.SerializeSetup, out var eventData, out errorMsg))
                     {
                         this.OnEvent(eventData, sendParameters);
                         return;
@@ -92,7 +91,7 @@ namespace Photon.SocketServer.ServerToServer
                     break;
 
                 case RtsMessageType.InternalOperationResponse:
-                    if (this.Protocol.TryParseOperationResponse(data, offset, setup, out var internalResponse, out errorMsg))
+                    if (this.Protocol.TryParseOperationResponse(data, offset, this.SerializeSetup, out var internalResponse, out errorMsg))
                     {
                         this.OnInternalOperationResponse(internalResponse);
                         return;
@@ -139,7 +138,7 @@ namespace Photon.SocketServer.ServerToServer
 
         private SendResult SendInternalOperationRequest(OperationRequest request)
         {
-            var data = this.Protocol.SerializeInternalOperationRequest(request, new SerializeSetup(this.privateCustomTypeCache, this.PrivateInboundController));
+            var data = this.Protocol.SerializeInternalOperationRequest(request, this.SerializeSetup);
             return this.SendData(data, new SendParameters());
         }
 
