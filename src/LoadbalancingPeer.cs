@@ -812,7 +812,7 @@ namespace Photon.SocketServer
                 return false;
             }
 
-            var dictOffset = appNameLengthPosition;
+            var dictOffset = appNameLengthPosition + 1;
             if (appNameLen > 0)
             {
                 // The name starts right after its length byte. It replaces the empty id set by the

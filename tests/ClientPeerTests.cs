@@ -49,6 +49,12 @@ namespace Photon.SocketServer.Tests
             Assert.Equal("welcome guest", response.ResponseObject);
             Assert.Equal("TestApp", app.LastInitRequest.ApplicationId);
             Assert.Equal(new Version(1, 2, 3, 4), app.LastInitRequest.ClientVersion);
+
+            // An empty app name still leaves its length byte before the token length.
+            using var unnamed = new TestClient(app.Port);
+            unnamed.Send(unnamed.Protocol.SerializeInitRequestV3(string.Empty, new Version(1, 0), 1, 2, false, "guest"));
+            Assert.Equal("welcome guest", unnamed.ReceiveInitV3Response().ResponseObject);
+            Assert.Equal(string.Empty, app.LastInitRequest.ApplicationId);
         }
 
         [Fact]

@@ -3,8 +3,10 @@ namespace Photon.SocketServer.Tests
     using System;
     using System.Collections;
     using System.Collections.Generic;
+    using System.IO;
     using System.Linq;
 
+    using Photon.SocketServer.Rpc;
     using Photon.SocketServer.Rpc.Protocols;
     using Photon.SocketServer.Rpc.Protocols.GpBinaryV18;
     using Photon.SocketServer.Rpc.ValueTypes;
@@ -141,6 +143,14 @@ namespace Photon.SocketServer.Tests
                 Assert.True(V18.TryParseDisconnectMessage(data, 2, default, out var message, out error), error);
                 Assert.Equal(((short)-2, "bye"), (message.Code, message.Message));
                 AssertParameters(message.Parameters);
+
+                // A nested array of a custom type that only the writer knows arrives as raw arrays.
+                var writerTypes = new CustomTypeCache();
+                writerTypes.TryRegisterType(typeof(Point), 204, o => new[] { ((Point)o).X }, null);
+                var nested = new[] { new[] { new Point(1, 0) }, new[] { new Point(2, 0), new Point(3, 0) } };
+                data = V18.SerializeEventData(new EventData(15, new Dictionary<byte, object> { [0] = nested }), new SerializeSetup(writerTypes));
+                Assert.True(V18.TryParseEventData(data, 2, default, out eventData, out error), error);
+                Assert.Equal(new object[] { "204:01", "204:02,03" }, Comparable(eventData.Parameters[0]));
             }
             finally
             {
@@ -157,6 +167,7 @@ namespace Photon.SocketServer.Tests
             {
                 var data = V18.SerializeEventData(new EventData(1, new Dictionary<byte, object> { [0] = new RawCustomValue(201, new byte[1]) }), default);
                 Assert.False(V18.TryParseEventData(data, 2, default, out _, out _));
+                Assert.Throws<InvalidDataException>(() => V18.SerializeEventData(new EventData(1, new Dictionary<byte, object> { [0] = new[] { 'a' } }), default));
             }
             finally
             {

@@ -14,15 +14,27 @@ namespace Photon.SocketServer.Tests
             (m.ProtocolVersionMajor, m.ProtocolVersionMinor, m.ClientVersion, m.ApplicationId, m.SdkId, m.UsingIPv6, m.ClientUsingDebugLib);
 
         [Fact]
-        public void LegacyLayoutRoundTrips()
+        public void BothLayoutsRoundTrip()
         {
-            var stream = new MemoryStream();
-            new RtsInitMessage(1, 8, new Version(4, 1, 2, 3), "Lobby", 5, true, true).Serialize(stream);
-            var data = stream.ToArray();
+            // Majors 4 to 7 are packed and keep every field, 4.0 included; other majors take the
+            // legacy layout, which drops the revision, the SDK id and the flags.
+            var packed = new RtsInitMessage(1, 8, new Version(4, 1, 2, 3), "Lobby", 5, true, true);
+            var packedWithoutIPv6 = new RtsInitMessage(1, 8, new Version(4, 0, 0, 0), "Lobby", 5, false, true);
+            foreach (var (sent, expected) in new[]
+            {
+                (packed, Fields(packed)),
+                (packedWithoutIPv6, Fields(packedWithoutIPv6)),
+                (new RtsInitMessage(1, 8, new Version(3, 1, 2, 3), "Lobby", 5, true, true), ((byte)1, (byte)8, new Version(3, 1, 2, 0), "Lobby", (byte)255, false, false)),
+            })
+            {
+                var stream = new MemoryStream();
+                sent.Serialize(stream);
+                var data = stream.ToArray();
 
-            Assert.Equal(RtsInitMessage.SizeInBytes, data.Length);
-            Assert.True(RtsInitMessage.TryParse(data, 0, out var message));
-            Assert.Equal(((byte)1, (byte)8, new Version(4, 1, 2, 0), "Lobby", (byte)255, false, false), Fields(message));
+                Assert.Equal(RtsInitMessage.SizeInBytes, data.Length);
+                Assert.True(RtsInitMessage.TryParse(data, 0, out var message));
+                Assert.Equal(expected, Fields(message));
+            }
         }
 
         [Fact]

@@ -38,6 +38,7 @@ namespace Photon.SocketServer.REST
 
 		bool IManagedPeer.Application_OnDisconnect(DisconnectReason reasonCode, string reasonDetail, int rtt, int rttVariance, int numFailures)
 		{
+			ManagedCorePerformanceCounters.ManagedPeers.Decrement();
 			return true;
 		}
 

@@ -225,16 +225,15 @@ namespace Photon.SocketServer.ServerToServer
 		[PublicAPI]
 		public bool ConnectTcp(IPEndPoint remoteEndPoint, string applicationName, object customInitObject, bool useMux = false, IRpcProtocol protocol = null)
 		{
-			// Validation and state change run before the useMux check, so a true useMux throws
-			// with the peer already in Connecting.
-			if (!this.InitializeConnect(remoteEndPoint, applicationName, protocol, customInitObject, null))
-			{
-				return false;
-			}
-
+			// The useMux check comes first, so a true useMux throws with the peer still Disconnected.
 			if (useMux)
 			{
 				throw new NotImplementedException("useMux is not supported anymore");
+			}
+
+			if (!this.InitializeConnect(remoteEndPoint, applicationName, protocol, customInitObject, null))
+			{
+				return false;
 			}
 
 			this.UnmanagedPeer = this.application.ApplicationSink.Connect(
@@ -835,8 +834,12 @@ namespace Photon.SocketServer.ServerToServer
 
 			this.OnConnectionFailed(errorCode, errorMessage);
 
-			// Reset after the subclass callback, so the callback still sees the failed peer.
-			this.UnmanagedPeer = DisconnectedPeer;
+			// Reset after the subclass callback, so the callback still sees the failed peer; a
+			// connect that the callback started keeps its own peer.
+			if (this.ConnectionState == ConnectionState.Disconnected)
+			{
+				this.UnmanagedPeer = DisconnectedPeer;
+			}
 		}
 
 		private void SendInitRequest()

@@ -92,9 +92,10 @@ namespace Photon.SocketServer.Rpc.Protocols
 
             Version version;
 
-            // Below 65 the first version byte is a plain major in the legacy layout: revision is
-            // 0, sdkId stays 255, and the IPv6 and debug flags stay false.
-            if (buffer[i] < 65)
+            // Below 64 the first version byte is a plain major in the legacy layout: revision is
+            // 0, sdkId stays 255, and the IPv6 and debug flags stay false. A packed byte holds a
+            // major of 4 to 7, so it is 64 or more.
+            if (buffer[i] < 64)
             {
                 version = new Version(buffer[i],
                     buffer[i + 1],
@@ -171,7 +172,8 @@ namespace Photon.SocketServer.Rpc.Protocols
                     $"Major.Minor.x.x values are only support up to 16.16.x.x - got:{clientVersion.Major}.{clientVersion.Minor}.{clientVersion.Build}.{clientVersion.Revision}");
             }
 
-            if (clientVersion.Major < 65)
+            // Only majors 4 to 7 fit the packed byte; the others keep the legacy layout.
+            if (clientVersion.Major < 4 || clientVersion.Major > 7)
             {
                 // 1 fills the client-major slot and 7 fills the fourth version byte, which
                 // TryParse never reads; the output is still 39 bytes.
@@ -184,7 +186,7 @@ namespace Photon.SocketServer.Rpc.Protocols
             else
             {
                 var majMin = WriteMajorMinorUsingIPv6Byte((byte)clientVersion.Major, (byte)clientVersion.Minor, usingIPv6);
-                stream.WriteByte((byte)((sdkId & 0xFF00) >> 8));
+                stream.WriteByte((byte)(this.sdkId << 1 | (this.clientUsingDebugLib ? 1 : 0)));
                 stream.WriteByte(majMin);
                 stream.WriteByte((byte)clientVersion.Build);
                 stream.WriteByte((byte)clientVersion.Revision);

@@ -440,7 +440,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
 
                 if (collectSubTypesMetaData)
                 {
-                    context.ParamMetaData.SubtypeMetaData.Add(key, new KeyValuePair<int, int>(keyLen - start, context.offset - keyLen));
+                    context.ParamMetaData.SubtypeMetaData[key] = new KeyValuePair<int, int>(keyLen - start, context.offset - keyLen);
                 }
             }
             errorMsg = string.Empty;
@@ -1080,9 +1080,15 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
         {
             var offset = context.offset;
             byte[] subTypes = context.data;
+            if (offset >= subTypes.Length)
+            {
+                return null;
+            }
+
             GpTypeV18 arraySubType = (GpTypeV18)subTypes[offset++];
             int arrayDimNumber = 0;
-            while (arraySubType == GpTypeV18.Array)
+            // A header that ends in Array markers leaves Array, which has no element type.
+            while (arraySubType == GpTypeV18.Array && offset < subTypes.Length)
             {
                 arrayDimNumber++;
                 arraySubType = (GpTypeV18)subTypes[offset++];
@@ -1166,6 +1172,11 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
                     errorMsg = string.Format("Failed to read dictionary key. errorMsg:{0}", errorMsg);
                     return false;
                 }
+                if (key == null)
+                {
+                    errorMsg = "Key for dictionary can not be null";
+                    return false;
+                }
 
                 var mid = context.offset;
 
@@ -1175,11 +1186,11 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
                     errorMsg = string.Format("Failed to read value for key:'{0}', errorMsg:'{1}'", key, errorMsg);
                     return false;
                 }
-                dictionary.Add(key, value);
+                dictionary[key] = value;
 
                 if (collectSubTypesMetaData)
                 {
-                    context.ParamMetaData.SubtypeMetaData.Add(key, new KeyValuePair<int, int>(mid - start, context.offset - mid));
+                    context.ParamMetaData.SubtypeMetaData[key] = new KeyValuePair<int, int>(mid - start, context.offset - mid);
                 }
             }
             errorMsg = string.Empty;
@@ -1716,13 +1727,14 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
                 for (int i = 1; i < nElems; ++i)
                 {
                     offset = context.offset;
-                    if (Read(ref context, out element, out errorMsg, depth))
+                    if (Read(ref context, out element, out errorMsg, depth) && (element == null || element.GetType() == finalArray.GetType().GetElementType()))
                     {
                         nestedArray = (Array)element;
                         finalArray.SetValue(nestedArray, i);
                     }
                     else
                     {
+                        errorMsg = string.IsNullOrEmpty(errorMsg) ? "Wrong type of object" : errorMsg;
                         result = null;
                         return false;
                     }
@@ -1750,7 +1762,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
                 for (int i = 1; i < nElems; ++i)
                 {
                     offset = context.offset;
-                    if (!ReadCustomTypeArray(ref context, out element, out errorMsg))
+                    if (!Read(ref context, out element, out errorMsg, depth))
                     {
                         result = null;
                         return false;
@@ -1762,7 +1774,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
                     }
                     if (collectSubTypesMetaData)
                     {
-                        context.ParamMetaData.SubtypeMetaData.Add(i, new KeyValuePair<int, int>(i, context.offset - offset));
+                        context.ParamMetaData.SubtypeMetaData.Add(i, new KeyValuePair<int, int>(0, context.offset - offset));
                     }
                 }
                 result = finalArray;

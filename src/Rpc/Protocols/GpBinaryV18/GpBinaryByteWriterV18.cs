@@ -578,6 +578,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             if (element == TypesTable.TypeOfRawCustomArray)
             {
                 WriteArrayOfRawCustomArray(ref context, (RawCustomArray[]) value);
+                return;
             }
 
             if (element.IsGenericType)
@@ -596,6 +597,8 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
                     {
                         WriteDictionaryElements(ref context, dictionary, keyWriteDelegate, valueWriteDelegate, depth);
                     }
+
+                    return;
                 }
             }
 
@@ -604,7 +607,10 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             if (CustomTypeCache.Instance.TryGetCustomTypeInfo(element, context.privateCustomTypeCache, out var customTypeInfo))
             {
                 WriteCustomTypeArray(ref context, customTypeInfo, (IList)value);
+                return;
             }
+
+            throw new InvalidDataException(string.Format("Arrays of type {0} are not supported", type));
         }
 
         private static void WriteHashtableArray(ref WriteContext context, object array, int depth)
@@ -978,8 +984,8 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             WriteIntLength(ref context, count);
             for (int i = 0; i < count; i++)
             {
-                // only write the first typedarray header, after that it's just the values
-                WriteCustomTypeArray(ref context, array[i], i == 0);
+                // Each element carries its TypedArray byte, as every element of a nested array does.
+                WriteCustomTypeArray(ref context, array[i]);
             }
         }
 
