@@ -76,7 +76,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             };
             readDelegates[(int)GpTypeV18.IntZero] = (ref ReadContext context, out object result, out string errorMsg, int depth) =>
             {
-                result = (int)0;
+                result = 0;
                 errorMsg = string.Empty;
                 return true;
             };
@@ -427,7 +427,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
                     return false;
                 }
 
-                var keyLen = context.offset;
+                var valueStart = context.offset;
 
                 if (!Read(ref context, out value, out errorMsg, depth + 1))
                 {
@@ -440,7 +440,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
 
                 if (collectSubTypesMetaData)
                 {
-                    context.ParamMetaData.SubtypeMetaData[key] = new KeyValuePair<int, int>(keyLen - start, context.offset - keyLen);
+                    context.ParamMetaData.SubtypeMetaData[key] = new KeyValuePair<int, int>(valueStart - start, context.offset - valueStart);
                 }
             }
             errorMsg = string.Empty;
@@ -545,13 +545,13 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             OperationResponse operationResponse = new OperationResponse { OperationCode = operationCode, ReturnCode = returnCode };
             result = operationResponse;
             object debugMessage;
-            GpTypeV18 t = (GpTypeV18)(context.data[context.offset + 3]);
+            GpTypeV18 debugMessageType = (GpTypeV18)(context.data[context.offset + 3]);
             context.offset += 4;
-            if (t == GpTypeV18.Null)
+            if (debugMessageType == GpTypeV18.Null)
             {
                 debugMessage = null;
             }
-            else if (t == GpTypeV18.String)
+            else if (debugMessageType == GpTypeV18.String)
             {
                 if (!ReadString(ref context, out debugMessage, out errorMsg, 0))
                 {
@@ -562,7 +562,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             else
             {
                 result = null;
-                errorMsg = string.Format("Unknown debug message type:{0}", t);
+                errorMsg = string.Format("Unknown debug message type:{0}", debugMessageType);
                 return false;
             }
             operationResponse.DebugMessage = (string)debugMessage;
@@ -621,13 +621,13 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             DisconnectMessage disconnectMessage = new DisconnectMessage { Code = disconnectCode };
             result = disconnectMessage;
             object debugMessage;
-            GpTypeV18 t = (GpTypeV18)(context.data[context.offset + 2]);
+            GpTypeV18 debugMessageType = (GpTypeV18)(context.data[context.offset + 2]);
             context.offset += 3;
-            if (t == GpTypeV18.Null)
+            if (debugMessageType == GpTypeV18.Null)
             {
                 debugMessage = null;
             }
-            else if (t == GpTypeV18.String)
+            else if (debugMessageType == GpTypeV18.String)
             {
                 if (!ReadString(ref context, out debugMessage, out errorMsg, 0))
                 {
@@ -638,7 +638,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             else
             {
                 result = null;
-                errorMsg = string.Format("Unknown debug message type:{0}", t);
+                errorMsg = string.Format("Unknown debug message type:{0}", debugMessageType);
                 return false;
             }
             disconnectMessage.Message = (string)debugMessage;
@@ -836,9 +836,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             }
             else
             {
-                int nElemsInt = (int)nElems;
-
-                var array = new RawCustomArray(typeCode, nElemsInt);
+                var array = new RawCustomArray(typeCode, (int)nElems);
                 for (int i = 0; i < nElems; ++i)
                 {
                     var start = context.offset;
@@ -893,7 +891,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             context.offset += 2;
 
             Type keyClrType;
-            if ((byte)keyType == (byte)GpTypeV18.Unknown)
+            if (keyType == GpTypeV18.Unknown)
             {
                 keyClrType = typeof(object);
                 keyReadDelegate = Read;
@@ -923,7 +921,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             }
 
             Type valueClrType;
-            if ((byte)valueType == (byte)GpTypeV18.Unknown)
+            if (valueType == GpTypeV18.Unknown)
             {
                 valueClrType = typeof(object);
                 valueReadDelegate = Read;
@@ -1030,7 +1028,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             GpTypeV18 valueType = (GpTypeV18)context.data[context.offset++];
 
             Type keyClrType;
-            if ((byte)keyType == (byte)GpTypeV18.Unknown)
+            if (keyType == GpTypeV18.Unknown)
             {
                 keyClrType = typeof(object);
             }
@@ -1046,7 +1044,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             }
 
             Type valueClrType;
-            if ((byte)valueType == (byte)GpTypeV18.Unknown)
+            if (valueType == GpTypeV18.Unknown)
             {
                 valueClrType = typeof(object);
             }
@@ -1079,19 +1077,19 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
         private static Type GetDictArrayType(ref ReadContext context)
         {
             var offset = context.offset;
-            byte[] subTypes = context.data;
-            if (offset >= subTypes.Length)
+            byte[] data = context.data;
+            if (offset >= data.Length)
             {
                 return null;
             }
 
-            GpTypeV18 arraySubType = (GpTypeV18)subTypes[offset++];
+            GpTypeV18 arraySubType = (GpTypeV18)data[offset++];
             int arrayDimNumber = 0;
             // A header that ends in Array markers leaves Array, which has no element type.
-            while (arraySubType == GpTypeV18.Array && offset < subTypes.Length)
+            while (arraySubType == GpTypeV18.Array && offset < data.Length)
             {
                 arrayDimNumber++;
-                arraySubType = (GpTypeV18)subTypes[offset++];
+                arraySubType = (GpTypeV18)data[offset++];
             }
             context.offset = offset;
             var valueClrType = GetClrElementType(arraySubType);
@@ -1729,8 +1727,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
                     offset = context.offset;
                     if (Read(ref context, out element, out errorMsg, depth) && (element == null || element.GetType() == finalArray.GetType().GetElementType()))
                     {
-                        nestedArray = (Array)element;
-                        finalArray.SetValue(nestedArray, i);
+                        finalArray.SetValue(element, i);
                     }
                     else
                     {
@@ -1748,7 +1745,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
                 return true;
             }
 
-            Photon.SocketServer.Rpc.ValueTypes.RawCustomArray rawCustomArray = element as Photon.SocketServer.Rpc.ValueTypes.RawCustomArray;
+            RawCustomArray rawCustomArray = element as RawCustomArray;
             if (rawCustomArray != null)
             {
                 Array finalArray = new RawCustomArray[nElems];
@@ -1767,7 +1764,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
                         result = null;
                         return false;
                     }
-                    rawCustomArray = element as Photon.SocketServer.Rpc.ValueTypes.RawCustomArray;
+                    rawCustomArray = element as RawCustomArray;
                     if (rawCustomArray != null)
                     {
                         finalArray.SetValue(rawCustomArray, i);

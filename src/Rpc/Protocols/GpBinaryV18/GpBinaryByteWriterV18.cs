@@ -55,7 +55,6 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             netTypesToGpTypes[(int) TypeCode.String] = GpTypeV18.String;
             netTypesToGpTypes[(int) TypeCode.Single] = GpTypeV18.Float;
             netTypesToGpTypes[(int) TypeCode.Double] = GpTypeV18.Double;
-            netTypesToGpTypes[(int) TypeCode.String] = GpTypeV18.String;
         }
 
         /// <summary>
@@ -337,7 +336,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             if (type == null)
                 return GpTypeV18.Null;
             var code = GetGpType(Type.GetTypeCode(type));
-            if (code != 0) return code;
+            if (code != GpTypeV18.Unknown) return code;
 
             if (type == TypesTable.TypeOfHashtable)
                 return GpTypeV18.Hashtable;
@@ -368,7 +367,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
         private static GpTypeV18 GetGpType(ref Type type, ref object value, ref WriteContext context)
         {
             var code = GetGpType(type);
-            if (code != 0)
+            if (code != GpTypeV18.Unknown)
             {
                 if (code == GpTypeV18.Custom)
                 {
@@ -380,7 +379,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
                     if (custom.Code < 100)
                     {
                         context.writeCustomTypeId = false;
-                        return (GpTypeV18)(byte) (128 + custom.Code);
+                        return (GpTypeV18)(byte) (ByteReaderConstV18.SlimCustomFirstTypeCode + custom.Code);
                     }
                     context.writeCustomTypeId = true;
                 }
@@ -485,9 +484,9 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
         /// </summary>
         private static void WriteString(ref WriteContext context, string value)
         {
-            byte[] bytesReferenceFormatString = Encoding.UTF8.GetBytes(value);
-            WriteCompressedUInt32(ref context, (uint)bytesReferenceFormatString.Length);
-            context.stream.Write(bytesReferenceFormatString, 0, bytesReferenceFormatString.Length);
+            byte[] utf8Bytes = Encoding.UTF8.GetBytes(value);
+            WriteCompressedUInt32(ref context, (uint)utf8Bytes.Length);
+            context.stream.Write(utf8Bytes, 0, utf8Bytes.Length);
         }
 
         private static void WriteHashTable(ref WriteContext context, object value, int depth)
@@ -563,7 +562,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             if (element == TypesTable.TypeOfObject)
             {
                 context.stream.WriteByte((byte) GpTypeV18.ObjectArray);
-                WriteObjectArray(ref context, (IList) (object[]) value, depth + 1);
+                WriteObjectArray(ref context, (object[]) value, depth + 1);
                 return;
             }
 
@@ -792,7 +791,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             context.stream.Write(bytes, 0, index);
         }
 
-        private static void WriteSingleArray(ref WriteContext context, object values, int detph = 0)
+        private static void WriteSingleArray(ref WriteContext context, object values, int depth = 0)
         {
             WriteSingleArray(ref context, (float[]) values, false);
         }
@@ -916,7 +915,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             {
                 if (customTypeInfo.Code < 100)
                 {
-                    context.stream.WriteByte((byte) (128 + customTypeInfo.Code));
+                    context.stream.WriteByte((byte) (ByteReaderConstV18.SlimCustomFirstTypeCode + customTypeInfo.Code));
                 }
                 else
                 {
@@ -931,10 +930,10 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
 
             // The serialized bytes are length-prefixed, so the reader can skip a custom type it
             // does not know.
-            var customType = customTypeInfo.SerializeFunction(value);
+            var serializedBytes = customTypeInfo.SerializeFunction(value);
             
-            WriteIntLength(ref context, customType.Length);
-            context.stream.Write(customType, 0, customType.Length);
+            WriteIntLength(ref context, serializedBytes.Length);
+            context.stream.Write(serializedBytes, 0, serializedBytes.Length);
         }
 
         private static void WriteCustomType(ref WriteContext context, RawCustomValue customType, bool writeType)
@@ -943,7 +942,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             {
                 if (customType.Code < 100)
                 {
-                    context.stream.WriteByte((byte) (128 + customType.Code));
+                    context.stream.WriteByte((byte) (ByteReaderConstV18.SlimCustomFirstTypeCode + customType.Code));
                 }
                 else
                 {
@@ -971,9 +970,9 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             
             foreach (var item in list)
             {
-                var customType = customTypeInfo.SerializeFunction(item);
-                WriteIntLength(ref context, customType.Length);
-                context.stream.Write(customType, 0, customType.Length);
+                var serializedBytes = customTypeInfo.SerializeFunction(item);
+                WriteIntLength(ref context, serializedBytes.Length);
+                context.stream.Write(serializedBytes, 0, serializedBytes.Length);
             }
         }
 
@@ -1019,7 +1018,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             }
             
             var code = GetGpType(subtype);
-            if (code == 0)
+            if (code == GpTypeV18.Unknown)
                 return false;
             
             context.stream.WriteByte((byte) (code | GpTypeV18.Array));
@@ -1055,7 +1054,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
         /// This writes a nested dictionary value without a header, because the outer header already
         /// described its key and value types.
         /// </summary>
-        private static void WriteDictionary2(ref WriteContext context, object dict, int depth)
+        private static void WriteDictionaryWithoutHeader(ref WriteContext context, object dict, int depth)
         {
             GetDictionaryDelegates(dict.GetType(), out var keyWriteDelegate, out var valueWriteDelegate);
 
@@ -1100,7 +1099,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
                 // Nested dictionary values must skip their own header, which the outer header
                 // already wrote.
                 if (code == GpTypeV18.Dictionary)
-                    valueWriteDelegate = WriteDictionary2;
+                    valueWriteDelegate = WriteDictionaryWithoutHeader;
             }
         }
 
@@ -1151,7 +1150,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             }
 
             var valueCode = GetGpType(genericTypeArguments[1]);
-            if (valueCode == 0)
+            if (valueCode == GpTypeV18.Unknown)
             {
                 // A custom value type gets its marker once in the header. The type and info are
                 // left on context so that WriteCustomTypeNoTypeInfo can write each value without a
@@ -1159,7 +1158,7 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
                 if (CustomTypeCache.Instance.TryGetCustomTypeInfo(genericTypeArguments[1], context.privateCustomTypeCache, out var customTypeInfo))
                 {
                     if (customTypeInfo.Code < 100)
-                        context.stream.WriteByte((byte)(128 + customTypeInfo.Code));
+                        context.stream.WriteByte((byte)(ByteReaderConstV18.SlimCustomFirstTypeCode + customTypeInfo.Code));
                     else
                     {
                         context.stream.WriteByte((byte) GpTypeV18.Custom);
@@ -1277,27 +1276,27 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
             // type byte, not zigzagged. For example -5 gives mask -1 and (-5 ^ -1) - (-1) = 5, so
             // it is written as CompressedIntByte + 1 followed by 5.
             int mask = value >> 31;
-            uint zigZag = (uint) ((value ^ mask) - mask);
+            uint magnitude = (uint) ((value ^ mask) - mask);
             // This holds the sign bit: 1 for negative values and 0 otherwise. It is added to the
             // type byte, so each short form needs a second marker directly after it for negatives.
-            byte isZero = (byte) ((uint) value >> 31);
+            byte signBit = (byte) ((uint) value >> 31);
 
             // A magnitude up to 255 takes two bytes in total: the marker and one value byte.
-            if (zigZag <= byte.MaxValue)
+            if (magnitude <= byte.MaxValue)
             {
-                context.buffer[0] = (byte) ((byte) GpTypeV18.CompressedIntByte + isZero);
-                context.buffer[1] = (byte) zigZag;
+                context.buffer[0] = (byte) ((byte) GpTypeV18.CompressedIntByte + signBit);
+                context.buffer[1] = (byte) magnitude;
                 context.stream.Write(context.buffer, 0, 2);
                 return;
             }
 
             // A magnitude up to 65535 is written low byte first. For example 300 becomes
             // CompressedIntShort, 0x2C, 0x01.
-            if (zigZag <= ushort.MaxValue)
+            if (magnitude <= ushort.MaxValue)
             {
-                context.buffer[0] = (byte) ((byte) GpTypeV18.CompressedIntShort + isZero);
-                context.buffer[1] = (byte) zigZag;
-                context.buffer[2] = (byte) (zigZag >> 8);
+                context.buffer[0] = (byte) ((byte) GpTypeV18.CompressedIntShort + signBit);
+                context.buffer[1] = (byte) magnitude;
+                context.buffer[2] = (byte) (magnitude >> 8);
                 context.stream.Write(context.buffer, 0, 3);
                 return;
             }
@@ -1339,22 +1338,22 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
 
             // This is the same magnitude-plus-sign scheme as WriteVarInt32, widened to 64 bits.
             long mask = value >> 63;
-            ulong zigZag = (ulong) ((value ^ mask) - mask);
-            byte isZero = (byte) ((ulong) value >> 63);
+            ulong magnitude = (ulong) ((value ^ mask) - mask);
+            byte signBit = (byte) ((ulong) value >> 63);
 
-            if (zigZag <= byte.MaxValue)
+            if (magnitude <= byte.MaxValue)
             {
-                context.buffer[0] = (byte) ((byte) GpTypeV18.CompressedLongByte + isZero);
-                context.buffer[1] = (byte) zigZag;
+                context.buffer[0] = (byte) ((byte) GpTypeV18.CompressedLongByte + signBit);
+                context.buffer[1] = (byte) magnitude;
                 context.stream.Write(context.buffer, 0, 2);
                 return;
             }
 
-            if (zigZag <= ushort.MaxValue)
+            if (magnitude <= ushort.MaxValue)
             {
-                context.buffer[0] = (byte) ((byte) GpTypeV18.CompressedLongShort + isZero);
-                context.buffer[1] = (byte) zigZag;
-                context.buffer[2] = (byte) (zigZag >> 8);
+                context.buffer[0] = (byte) ((byte) GpTypeV18.CompressedLongShort + signBit);
+                context.buffer[1] = (byte) magnitude;
+                context.buffer[2] = (byte) (magnitude >> 8);
                 context.stream.Write(context.buffer, 0, 3);
                 return;
             }
@@ -1379,37 +1378,37 @@ namespace Photon.SocketServer.Rpc.Protocols.GpBinaryV18
         [System.Security.SecuritySafeCritical]
         private static void WriteCompressedUInt32(ref WriteContext context, uint val)
         {
-            byte[] ptr = context.buffer;
+            byte[] buffer = context.buffer;
 
             int index = 0;
-            ptr[index] = (byte)(val & 0b_0111_1111);
+            buffer[index] = (byte)(val & 0b_0111_1111);
             val >>= 7;
             while (val > 0)
             {
-                ptr[index] |= 0b_1000_0000;
-                ptr[++index] = (byte) (val & 0b_0111_1111);
+                buffer[index] |= 0b_1000_0000;
+                buffer[++index] = (byte) (val & 0b_0111_1111);
                 val >>= 7;
             }
 
-            context.stream.Write(ptr, 0, index+1);
+            context.stream.Write(buffer, 0, index+1);
         }
 
         [System.Security.SecuritySafeCritical]
         private static void WriteCompressedUInt64(ref WriteContext context, ulong val)
         {
-            byte[] ptr = context.buffer;
+            byte[] buffer = context.buffer;
 
             int index = 0;
-            ptr[index] = (byte)(val & 0b_0111_1111);
+            buffer[index] = (byte)(val & 0b_0111_1111);
             val >>= 7;
             while (val > 0)
             {
-                ptr[index] |= 0b_1000_0000;
-                ptr[++index] = (byte) (val & 0b_0111_1111);
+                buffer[index] |= 0b_1000_0000;
+                buffer[++index] = (byte) (val & 0b_0111_1111);
                 val >>= 7;
             }
 
-            context.stream.Write(ptr, 0, index+1);
+            context.stream.Write(buffer, 0, index+1);
         }
         
         [System.Security.SecuritySafeCritical]
