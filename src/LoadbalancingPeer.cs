@@ -98,8 +98,8 @@ namespace Photon.SocketServer
         public void TraceIfEnabledInConnect(string tag)
         {
             int options, enable;
-            string key;
-            this.GetTraceStatus(out options, out enable, out key);
+            string currentTag;
+            this.GetTraceStatus(out options, out enable, out currentTag);
             // All bits of InboundTraceOptions must be present; extra bits in options do not
             // matter.
             if ((options & InboundTraceOptions) == InboundTraceOptions)
@@ -879,7 +879,7 @@ namespace Photon.SocketServer
             {
                 // Unencrypted setup data is parsed in place, from dictOffset to the end, using the
                 // custom type cache and the inbound controller.
-                if (!this.protocol.TryParse(init, dictOffset, init.Length - dictOffset, out object diObject, out errorMsg, new SerializeSetup(CustomTypeCache.Instance, Photon.SocketServer.Protocol.InboundController)))
+                if (!this.protocol.TryParse(init, dictOffset, init.Length - dictOffset, out object parsedObject, out errorMsg, new SerializeSetup(CustomTypeCache.Instance, Photon.SocketServer.Protocol.InboundController)))
                 {
                     log.WarnFormat("InitV3: failed to parse dictionary data. protocol:{0}, clientVer:{1}, sdkId:{2}, offset:{3}, errorMsg:'{5}', data:{4}", this.protocol.ProtocolType, this.clientVersion, this.sdkId, dictOffset, BitConverter.ToString(init, 0, Math.Min(UseVerbosityUpToLength, init.Length)), errorMsg);
                     this.InitResponse.DebugString = errorMsg;
@@ -887,11 +887,11 @@ namespace Photon.SocketServer
                 }
                 // Any other parsed type, including a dictionary with other key or value types, is
                 // rejected.
-                dict = diObject as Dictionary<byte, object>;
+                dict = parsedObject as Dictionary<byte, object>;
                 if (dict == null)
                 {
                     this.InitResponse.DebugString = "Init request payload is not Dictionary<byte, object>";
-                    log.WarnFormat("Unknown type of init object. {0}. clientVer:{1}, sdkId:{2}, data:{3}", diObject.GetType(), this.clientVersion, this.sdkId, BitConverter.ToString(init, 0, Math.Min(UseVerbosityUpToLength, init.Length)));
+                    log.WarnFormat("Unknown type of init object. {0}. clientVer:{1}, sdkId:{2}, data:{3}", parsedObject.GetType(), this.clientVersion, this.sdkId, BitConverter.ToString(init, 0, Math.Min(UseVerbosityUpToLength, init.Length)));
                     return false;
                 }
             }
@@ -1047,7 +1047,7 @@ namespace Photon.SocketServer
             errorMsg = string.Empty;
 
             // Init dictionary data
-            if (dictionary.TryGetValue((byte)InitV3Parameters.CustomObject, out object initData))
+            if (dictionary.TryGetValue(InitV3Parameters.CustomObject, out object initData))
             {
                 this.InitObject = initData;
             }

@@ -76,7 +76,7 @@ namespace Photon.SocketServer
 				return DeliveryMode.UnReliable;
 			}
 
-			return (Photon.SocketServer.DeliveryMode)(int)reliablity;
+			return (Photon.SocketServer.DeliveryMode)reliablity;
 		}
 	}
 }

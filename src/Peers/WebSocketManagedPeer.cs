@@ -241,7 +241,7 @@ namespace Photon.SocketServer.Peers
 
                 // The magic byte comes from the first payload byte, which is also the first init
                 // byte.
-                RtsMagicByte magic = (RtsMagicByte)data[7];
+                RtsMagicByte magic = (RtsMagicByte)data[InitBytesOffset];
                 switch (magic)
                 {
                     case RtsMagicByte.Initv2Get:

@@ -73,7 +73,7 @@ namespace Photon.SocketServer.REST
 			IRestRequestHandler controller = GetController(restRequest);
 			if (controller == null)
 			{
-				this.nativePeer.Send(NotFound, MessageReliablity.UnreliableUnsequenced, (byte)0, MessageContentType.Custom);
+				this.nativePeer.Send(NotFound, MessageReliablity.UnreliableUnsequenced, 0, MessageContentType.Custom);
 				// The disconnect is delayed 1000 ms so the not-found reply has time to go out
 				// first.
 				this.fiber.Schedule(() => this.nativePeer.DisconnectClient(), 1000);
@@ -138,8 +138,8 @@ namespace Photon.SocketServer.REST
 			{
 				log.DebugFormat("OnInit - {0}", header);
 			}
-			string[] split = header.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-			if (split.Length == 0)
+			string[] headerLines = header.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+			if (headerLines.Length == 0)
 			{
 				log.DebugFormat("OnInit - missing request line!");
 				return false;
@@ -147,7 +147,7 @@ namespace Photon.SocketServer.REST
 
 			// The line is split on single spaces. Only the verb and path are used, and the HTTP
 			// version is ignored.
-			string[] verbAndPath = split[0].Split(' ');
+			string[] verbAndPath = headerLines[0].Split(' ');
 			if (verbAndPath.Length < 2)
 			{
 				log.DebugFormat("OnInit - invalid request line!");
@@ -158,11 +158,11 @@ namespace Photon.SocketServer.REST
 			string path = verbAndPath[1];
 			Dictionary<string, string> headers = new Dictionary<string, string>();
 
-			for (int i = 1; i < split.Length; i++)
+			for (int i = 1; i < headerLines.Length; i++)
 			{
 				// The separator must be exactly ": ", so a line like "Host:x" with no space is
 				// rejected.
-				string[] parts = split[i].Split(new[] { ": " }, StringSplitOptions.None);
+				string[] parts = headerLines[i].Split(new[] { ": " }, StringSplitOptions.None);
 				if (parts.Length < 2)
 				{
 					log.DebugFormat("OnInit - invalid header line!");

@@ -20,12 +20,12 @@ namespace Photon.SocketServer.REST
 		{
 			// Replies go reliable and ordered as binary, unlike the peer's unreliable not-found
 			// reply.
-			return (SendResult)this.nativePeer.Send(data, MessageReliablity.ReliableOrdered, (byte)0, MessageContentType.Binary);
+			return (SendResult)this.nativePeer.Send(data, MessageReliablity.ReliableOrdered, 0, MessageContentType.Binary);
 		}
 
 		public SendResult SendResponse(string data)
 		{
-			return (SendResult)this.nativePeer.Send(Encoding.UTF8.GetBytes(data), MessageReliablity.ReliableOrdered, (byte)0, MessageContentType.Binary);
+			return (SendResult)this.nativePeer.Send(Encoding.UTF8.GetBytes(data), MessageReliablity.ReliableOrdered, 0, MessageContentType.Binary);
 		}
 
 		/// <summary>

@@ -4,7 +4,6 @@ using Photon.SocketServer.Rpc.Protocols;
 
 namespace Photon.SocketServer.Rpc
 {
-    using System.Collections.Generic;
     using System.Diagnostics;
 
     /// <summary>
@@ -31,7 +30,7 @@ namespace Photon.SocketServer.Rpc
         /// <param name="protocol">The serialization protocol used to materialize the instance's data into the operation parameters.</param>
         /// <param name="request">The operation request with parameters to fill into the new instance's data.</param>
         public Operation(IRpcProtocol protocol, OperationRequest request)
-            : base(protocol, (IDictionary<byte, object>)request.Parameters)
+            : base(protocol, request.Parameters)
         {
             // The parameterless constructor leaves OperationRequest null, so Code is only usable
             // on instances built from a request.

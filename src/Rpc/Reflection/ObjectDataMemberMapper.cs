@@ -18,8 +18,8 @@ namespace Photon.SocketServer.Rpc.Reflection
         public static Dictionary<byte, object> GetValues<TAttribute>(object source) where TAttribute : DataMemberAttribute
         {
             // Uses the runtime type of source, so members declared on a derived type are included.
-            Type t = source.GetType();
-            List<ObjectMemberInfo<TAttribute>> members = ObjectMemberInfoCache<TAttribute>.GetMembers(t);
+            Type sourceType = source.GetType();
+            List<ObjectMemberInfo<TAttribute>> members = ObjectMemberInfoCache<TAttribute>.GetMembers(sourceType);
 
             // Capacity is an upper bound; optional members holding null add no entry.
             Dictionary<byte, object> values = new Dictionary<byte, object>(members.Count);
@@ -33,7 +33,7 @@ namespace Photon.SocketServer.Rpc.Reflection
                 {
                     if (!member.MemberAttribute.IsOptional)
                     {
-                        throw new ArgumentException(string.Format("Null value: {0} ({2}.{1})", member.MemberAttribute.Code, member.MemberInfo.Name, t.Name));
+                        throw new ArgumentException(string.Format("Null value: {0} ({2}.{1})", member.MemberAttribute.Code, member.MemberInfo.Name, sourceType.Name));
                     }
                 }
                 else
@@ -51,8 +51,8 @@ namespace Photon.SocketServer.Rpc.Reflection
         /// </summary>
         public static Dictionary<string, object> GetValuesByName<TAttribute>(object source) where TAttribute : DataMemberAttribute
         {
-            Type t = source.GetType();
-            List<ObjectMemberInfo<TAttribute>> members = ObjectMemberInfoCache<TAttribute>.GetMembers(t);
+            Type sourceType = source.GetType();
+            List<ObjectMemberInfo<TAttribute>> members = ObjectMemberInfoCache<TAttribute>.GetMembers(sourceType);
 
             Dictionary<string, object> values = new Dictionary<string, object>(members.Count);
 
@@ -63,7 +63,7 @@ namespace Photon.SocketServer.Rpc.Reflection
                 {
                     if (!member.MemberAttribute.IsOptional)
                     {
-                        throw new ArgumentException(string.Format("Null value: {0} ({2}.{1})", member.MemberAttribute.Code, member.MemberInfo.Name, t.Name));
+                        throw new ArgumentException(string.Format("Null value: {0} ({2}.{1})", member.MemberAttribute.Code, member.MemberInfo.Name, sourceType.Name));
                     }
                 }
                 else
@@ -82,8 +82,7 @@ namespace Photon.SocketServer.Rpc.Reflection
         /// using the given convert method to match incoming data types to target data types.
         /// If the first try for conversion fails, the final result shouldn't be null (e.g by using default values)
         /// </summary>
-        public static bool TrySetValues<TAttribute>(object target, IDictionary<byte, object
-        > values, TryConvertDelegate<TAttribute> convertMethod, out List<ObjectMemberInfo<TAttribute>> missingParams, out List<ObjectMemberInfo<TAttribute>> invalidParams) where TAttribute : DataMemberAttribute
+        public static bool TrySetValues<TAttribute>(object target, IDictionary<byte, object> values, TryConvertDelegate<TAttribute> convertMethod, out List<ObjectMemberInfo<TAttribute>> missingParams, out List<ObjectMemberInfo<TAttribute>> invalidParams) where TAttribute : DataMemberAttribute
         {
             // Each list is created only once a problem is found, so null means none of that kind,
             // and true is returned only when both stay null.
@@ -92,38 +91,38 @@ namespace Photon.SocketServer.Rpc.Reflection
 
             List<ObjectMemberInfo<TAttribute>> members = ObjectMemberInfoCache<TAttribute>.GetMembers(target.GetType());
 
-            foreach (ObjectMemberInfo<TAttribute> field in members)
+            foreach (ObjectMemberInfo<TAttribute> member in members)
             {
                 object value;
 
                 // An absent key and a null value count alike: an optional member keeps its current
                 // value, a required one is recorded as missing.
-                if (!values.TryGetValue(field.MemberAttribute.Code, out value) || value == null)
+                if (!values.TryGetValue(member.MemberAttribute.Code, out value) || value == null)
                 {
-                    if (!field.MemberAttribute.IsOptional)
+                    if (!member.MemberAttribute.IsOptional)
                     {
                         if (missingParams == null)
                             missingParams = new List<ObjectMemberInfo<TAttribute>>();
 
-                        missingParams.Add(field);
+                        missingParams.Add(member);
                     }
                     continue;
                 }
 
                 // Values already assignable to the member type are set without calling the
                 // converter.
-                if (field.ValueType.IsInstanceOfType(value))
+                if (member.ValueType.IsInstanceOfType(value))
                 {
-                    field.SetValue(target, value);
+                    member.SetValue(target, value);
                     continue;
                 }
 
                 // The converter may replace value through ref, but the result must still be an
                 // instance of the member type; a null result is invalid because
                 // IsInstanceOfType(null) is false.
-                if (convertMethod(field, ref value) && field.ValueType.IsInstanceOfType(value))
+                if (convertMethod(member, ref value) && member.ValueType.IsInstanceOfType(value))
                 {
-                    field.SetValue(target, value);
+                    member.SetValue(target, value);
                 }
                 else
                 {
@@ -132,7 +131,7 @@ namespace Photon.SocketServer.Rpc.Reflection
 
                     // Processing continues, so one pass collects every problem; members already
                     // set stay set even when false is returned.
-                    invalidParams.Add(field);
+                    invalidParams.Add(member);
                 }
             }
 
@@ -144,40 +143,38 @@ namespace Photon.SocketServer.Rpc.Reflection
         /// than missing, and every value goes through the converter with no direct-assignment
         /// shortcut.
         /// </summary>
-        public static bool TrySetValues
-<TAttribute>(object target, IDictionary<string, object
-> values, TryConvertDelegate<TAttribute> convertMethod, out List<ObjectMemberInfo<TAttribute>> missingParams, out List<ObjectMemberInfo<TAttribute>> invalidParams) where TAttribute : DataMemberAttribute
+        public static bool TrySetValues<TAttribute>(object target, IDictionary<string, object> values, TryConvertDelegate<TAttribute> convertMethod, out List<ObjectMemberInfo<TAttribute>> missingParams, out List<ObjectMemberInfo<TAttribute>> invalidParams) where TAttribute : DataMemberAttribute
         {
             missingParams = null;
             invalidParams = null;
 
             List<ObjectMemberInfo<TAttribute>> members = ObjectMemberInfoCache<TAttribute>.GetMembers(target.GetType());
 
-            foreach (ObjectMemberInfo<TAttribute> field in members)
+            foreach (ObjectMemberInfo<TAttribute> member in members)
             {
                 object value;
-                if (!values.TryGetValue(field.MemberAttribute.Name, out value))
+                if (!values.TryGetValue(member.MemberAttribute.Name, out value))
                 {
-                    if (!field.MemberAttribute.IsOptional)
+                    if (!member.MemberAttribute.IsOptional)
                     {
                         if (missingParams == null)
                             missingParams = new List<ObjectMemberInfo<TAttribute>>();
 
-                        missingParams.Add(field);
+                        missingParams.Add(member);
                     }
                     continue;
                 }
 
-                if (convertMethod(field, ref value) && field.ValueType.IsInstanceOfType(value))
+                if (convertMethod(member, ref value) && member.ValueType.IsInstanceOfType(value))
                 {
-                    field.SetValue(target, value);
+                    member.SetValue(target, value);
                 }
                 else
                 {
                     if (invalidParams == null)
                         invalidParams = new List<ObjectMemberInfo<TAttribute>>();
 
-                    invalidParams.Add(field);
+                    invalidParams.Add(member);
                 }
             }
 

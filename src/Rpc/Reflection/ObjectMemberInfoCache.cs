@@ -12,9 +12,7 @@ namespace Photon.SocketServer.Rpc.Reflection
     /// </summary>
     internal static class ObjectMemberInfoCache<TAttribute> where TAttribute : DataMemberAttribute
     {
-        private static readonly SynchronizedDictionary
-<Type, List<ObjectMemberInfo<TAttribute>> > dictionary = new
-SynchronizedDictionary<Type, List<ObjectMemberInfo<TAttribute>>>();
+        private static readonly SynchronizedDictionary<Type, List<ObjectMemberInfo<TAttribute>>> dictionary = new SynchronizedDictionary<Type, List<ObjectMemberInfo<TAttribute>>>();
 
         public static List<ObjectMemberInfo<TAttribute>> GetMembers(Type targetType)
         {
