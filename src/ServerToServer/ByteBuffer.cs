@@ -44,22 +44,22 @@ namespace Photon.SocketServer.ServerToServer
 
         public int Read(byte[] buffer, int offset, int count)
         {
-            int remaining1 = this.binaryData.Length - this.BytesRead;
+            int missing = this.binaryData.Length - this.BytesRead;
             // Count is treated as an end index, so bytes available are count minus offset.
-            int remaining2 = count - offset;
+            int available = count - offset;
             // Copies at most what is still missing and returns the number consumed, so the caller
             // can pass leftover bytes to the next buffer.
-            if (remaining2 >= remaining1)
+            if (available >= missing)
             {
-                System.Buffer.BlockCopy(buffer, offset, this.binaryData, this.BytesRead, remaining1);
-                this.BytesRead += remaining1;
-                return remaining1;
+                System.Buffer.BlockCopy(buffer, offset, this.binaryData, this.BytesRead, missing);
+                this.BytesRead += missing;
+                return missing;
             }
             else
             {
-                System.Buffer.BlockCopy(buffer, offset, this.binaryData, this.BytesRead, remaining2);
-                this.BytesRead += remaining2;
-                return remaining2;
+                System.Buffer.BlockCopy(buffer, offset, this.binaryData, this.BytesRead, available);
+                this.BytesRead += available;
+                return available;
             }
         }
     }

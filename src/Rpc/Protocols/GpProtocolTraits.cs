@@ -67,8 +67,8 @@ namespace Photon.SocketServer.Rpc.Protocols
         /// </summary>
         public OperationLimits(int requestSize, int msgRate = int.MaxValue, int dataRate = int.MaxValue)
         {
-            if (dataRate < 0) throw new ArgumentOutOfRangeException(nameof(dataRate), $"Value should be either equal to {0} or greater equal than 0");
-            if (msgRate < 0) throw new ArgumentOutOfRangeException(nameof(msgRate), $"Value should be either equal to {0} or greater equal than 0");
+            if (dataRate < 0) throw new ArgumentOutOfRangeException(nameof(dataRate), "Value should be either equal to 0 or greater equal than 0");
+            if (msgRate < 0) throw new ArgumentOutOfRangeException(nameof(msgRate), "Value should be either equal to 0 or greater equal than 0");
             if (requestSize < 0) throw new ArgumentOutOfRangeException(nameof(requestSize), "Value should be greater equal 0");
 
             this.RequestSize = requestSize;
@@ -470,13 +470,13 @@ namespace Photon.SocketServer.Rpc.Protocols
             var sb = new System.Text.StringBuilder(1000);
             msg = string.Empty;
 
-            bool log = false;
+            bool headerWritten = false;
 
             // The guard is consulted once per call, at the first violation. If it refuses, the
             // method returns false and nothing is reported.
             bool CheckIfLoggingAllowedAndSetupMsgHeader()
             {
-                if (log)
+                if (headerWritten)
                 {
                     return true;
                 }
@@ -486,7 +486,7 @@ namespace Photon.SocketServer.Rpc.Protocols
                     return false;
                 }
 
-                log = true;
+                headerWritten = true;
                 sb.AppendLine("Limit exceeded. peer exceed limits:");
                 return true;
             }
@@ -535,7 +535,7 @@ namespace Photon.SocketServer.Rpc.Protocols
                 }
 
                 // msg is filled only when at least one violation was appended.
-                if (log)
+                if (headerWritten)
                 {
                     msg = sb.ToString();
                     return true;
@@ -712,7 +712,7 @@ namespace Photon.SocketServer.Rpc.Protocols
             initRequest = null;
             // The flags are big-endian. Bytes 0x00 0x06 give IPv6Flag | ReleaseSdkFlag.
             var flags = (InitV3Flags)((data[startIndex] << 8) | data[startIndex + 1]);
-            var hasEncrypterFlag = (flags & InitV3Flags.ReleaseSdkFlag) == 0;
+            var clientUsingDebugLib = (flags & InitV3Flags.ReleaseSdkFlag) == 0;
             var isIPv6 = (flags & InitV3Flags.IPv6Flag) != 0;
 
             // skip over v3 flags
@@ -772,7 +772,7 @@ namespace Photon.SocketServer.Rpc.Protocols
             }
 
             // The app name itself is not read here; the whole buffer is handed to InitRequest.
-            initRequest = new InitRequest(protocol, clientVer, sdkId, sdkVersion, hasEncrypterFlag, isIPv6, data);
+            initRequest = new InitRequest(protocol, clientVer, sdkId, sdkVersion, clientUsingDebugLib, isIPv6, data);
             return true;
         }
     }

@@ -120,9 +120,9 @@ namespace Photon.SocketServer.Rpc.Protocols
                 clientUsingDebugLib = (clientMajor & 0x1) != 0;
             }
 
-            int aid = i + 4;
+            int applicationIdOffset = i + 4;
             // The id fills a fixed 32-byte field and ends at the first NUL, if there is one.
-            string applicationId = Encoding.ASCII.GetString(buffer, aid, 32);
+            string applicationId = Encoding.ASCII.GetString(buffer, applicationIdOffset, 32);
             int position = applicationId.IndexOf('\0');
             if (position > -1)
             {
@@ -190,7 +190,7 @@ namespace Photon.SocketServer.Rpc.Protocols
                 stream.WriteByte(majMin);
                 stream.WriteByte((byte)clientVersion.Build);
                 stream.WriteByte((byte)clientVersion.Revision);
-                stream.WriteByte((byte)(sdkId & 0xFF));
+                stream.WriteByte(this.sdkId);
             }
 
             // Ids longer than 32 characters are cut off, and shorter ones are zero-padded, which

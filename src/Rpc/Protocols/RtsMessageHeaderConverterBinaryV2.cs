@@ -25,18 +25,18 @@ namespace Photon.SocketServer.Rpc.Protocols
             {
                 unsafe
                 {
-                    fixed (byte* temp = &data[0])
+                    fixed (byte* dataPtr = &data[0])
                     {
-                        byte temp2 = *temp;
-                        if (temp2 == (byte)243)
+                        byte headerByte = *dataPtr;
+                        if (headerByte == (byte)RtsMagicByte.GpBinaryV2)
                         {
-                            temp2 = temp[1];
+                            headerByte = dataPtr[1];
 
                             header = new RtsMessageHeader
                             {
                                 SizeInBytes = HeaderSize,
-                                MessageType = (RtsMessageType)(byte)(temp2 & 127),
-                                IsEncrypted = (temp2 & 128) == 128,
+                                MessageType = (RtsMessageType)(byte)(headerByte & 127),
+                                IsEncrypted = (headerByte & 128) == 128,
                                 MagicByte = RtsMagicByte.GpBinaryV2
                             };
                             return true;
@@ -49,7 +49,7 @@ namespace Photon.SocketServer.Rpc.Protocols
             {
                 // Logs at most the first two bytes, so data shorter than the header is not
                 // over-read.
-                log.DebugFormat("Failed to parse message header: {0}", (object)BitConverter.ToString(data, 0, Math.Min((int)HeaderSize, data.Length)));
+                log.DebugFormat("Failed to parse message header: {0}", BitConverter.ToString(data, 0, Math.Min(HeaderSize, data.Length)));
             }
 
             header = default(RtsMessageHeader);
@@ -58,15 +58,15 @@ namespace Photon.SocketServer.Rpc.Protocols
 
         public void WriteHeader(Stream stream, RtsMessageType messageType, bool encrypted)
         {
-            BigEndianBinaryWriter.WriteByte(stream, (byte)243);
+            BigEndianBinaryWriter.WriteByte(stream, (byte)RtsMagicByte.GpBinaryV2);
             // Message types must stay below 128, because the top bit carries the encryption flag.
-            var encryptionFlag = (byte)messageType;
+            var typeByte = (byte)messageType;
             if (encrypted)
             {
-                encryptionFlag |= 128;
+                typeByte |= 128;
             }
 
-            BigEndianBinaryWriter.WriteByte(stream, encryptionFlag);
+            BigEndianBinaryWriter.WriteByte(stream, typeByte);
         }
     }
 }
