@@ -1,7 +1,6 @@
 using Photon.SocketServer.Annotations;
 using System;
 using ExitGames.Logging;
-using Photon.SocketServer.Diagnostics;
 
 namespace Photon.SocketServer.Diagnostics 
 {

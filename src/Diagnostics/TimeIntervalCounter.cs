@@ -34,9 +34,9 @@ namespace Photon.SocketServer.Diagnostics
         [PublicAPI]
         public int Increment(int value)
         {
-            // Locks only the inner counter. Max is updated by the public
-            // TimeIntervalCounterLF.Increment(int), which this wrapper never calls, so Max stays 0
-            // when the counter is used through the wrapper.
+            // Locks only the inner counter. This goes through the public
+            // TimeIntervalCounterLF.Increment(int), which updates Max; the internal
+            // Increment(int, int) below does not.
             lock (this.counter)
             {
                 return this.counter.Increment(value);

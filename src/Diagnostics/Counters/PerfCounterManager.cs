@@ -64,7 +64,7 @@ namespace Photon.SocketServer.Diagnostics.Counters
 		/// Maps each attributed field to its attribute. By the time an entry is added, the
 		/// attribute's CategoryName has already been resolved to a declared category.
 		/// </summary>
-		private static Dictionary<System.Reflection.FieldInfo, PerfCounterAttribute> countersMetaData = new System.Collections.Generic.Dictionary<System.Reflection.FieldInfo, PerfCounterAttribute>();
+		private static Dictionary<FieldInfo, PerfCounterAttribute> countersMetaData = new Dictionary<FieldInfo, PerfCounterAttribute>();
 
 		/// <summary>
 		/// Keyed by the provider's concrete type. Lookups use a counter field's declared type, so
@@ -199,7 +199,7 @@ namespace Photon.SocketServer.Diagnostics.Counters
 
 		/// <summary>
 		///     Global instance, this instance will be created without any name suffix
-		///     0Be sure to crete instances only after this one
+		///     Be sure to create instances only after this one
 		/// </summary>
 		public static T GlobalInstance
 		{
@@ -473,7 +473,7 @@ namespace Photon.SocketServer.Diagnostics.Counters
 
 			if (typeWrapper != null)
 			{
-				return CounterProviders[counterType].CreateCounter(counterAttribute, categoryAttribute, instanceName,
+				return typeWrapper.CreateCounter(counterAttribute, categoryAttribute, instanceName,
 					touch);
 			}
 
@@ -490,7 +490,7 @@ namespace Photon.SocketServer.Diagnostics.Counters
 
 			if (typeWrapper != null)
 			{
-				return CounterProviders[counterType].GetCounterCreationData(attribute);
+				return typeWrapper.GetCounterCreationData(attribute);
 			}
 
 			throw new Exception(

@@ -2,7 +2,6 @@
 
 using System.Diagnostics;
 using ExitGames.Logging;
-using Photon.SocketServer.Diagnostics.Counters.Wrappers;
 
 #endregion
 
