@@ -17,7 +17,8 @@ namespace Photon.SocketServer.Tests
         public void BothLayoutsRoundTrip()
         {
             // Majors 4 to 7 are packed and keep every field, 4.0 included; other majors take the
-            // legacy layout, which drops the revision, the SDK id and the flags.
+            // legacy layout, which drops the revision, the SDK id and the flags. A part that the
+            // version leaves out reads back as 0 in both layouts.
             var packed = new RtsInitMessage(1, 8, new Version(4, 1, 2, 3), "Lobby", 5, true, true);
             var packedWithoutIPv6 = new RtsInitMessage(1, 8, new Version(4, 0, 0, 0), "Lobby", 5, false, true);
             foreach (var (sent, expected) in new[]
@@ -25,6 +26,8 @@ namespace Photon.SocketServer.Tests
                 (packed, Fields(packed)),
                 (packedWithoutIPv6, Fields(packedWithoutIPv6)),
                 (new RtsInitMessage(1, 8, new Version(3, 1, 2, 3), "Lobby", 5, true, true), ((byte)1, (byte)8, new Version(3, 1, 2, 0), "Lobby", (byte)255, false, false)),
+                (new RtsInitMessage(1, 8, new Version(6, 2, 9), "Lobby", 5, false, false), ((byte)1, (byte)8, new Version(6, 2, 9, 0), "Lobby", (byte)5, false, false)),
+                (new RtsInitMessage(1, 8, new Version(2, 1), "Lobby", 5, false, false), ((byte)1, (byte)8, new Version(2, 1, 0, 0), "Lobby", (byte)255, false, false)),
             })
             {
                 var stream = new MemoryStream();

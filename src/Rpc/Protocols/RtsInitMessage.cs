@@ -180,7 +180,7 @@ namespace Photon.SocketServer.Rpc.Protocols
                 stream.WriteByte(1);
                 stream.WriteByte((byte) clientVersion.Major);
                 stream.WriteByte((byte) clientVersion.Minor);
-                stream.WriteByte((byte) clientVersion.Build);
+                stream.WriteByte((byte)Math.Max(0, clientVersion.Build));
                 stream.WriteByte(7);
             }
             else
@@ -188,8 +188,8 @@ namespace Photon.SocketServer.Rpc.Protocols
                 var majMin = WriteMajorMinorUsingIPv6Byte((byte)clientVersion.Major, (byte)clientVersion.Minor, usingIPv6);
                 stream.WriteByte((byte)(this.sdkId << 1 | (this.clientUsingDebugLib ? 1 : 0)));
                 stream.WriteByte(majMin);
-                stream.WriteByte((byte)clientVersion.Build);
-                stream.WriteByte((byte)clientVersion.Revision);
+                stream.WriteByte((byte)Math.Max(0, clientVersion.Build));
+                stream.WriteByte((byte)Math.Max(0, clientVersion.Revision));
                 stream.WriteByte(this.sdkId);
             }
 
