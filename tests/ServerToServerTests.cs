@@ -4,6 +4,7 @@ namespace Photon.SocketServer.Tests
     using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Net;
+    using System.Threading;
 
     using Photon.SocketServer.Configuration;
     using Photon.SocketServer.ServerToServer;
@@ -87,12 +88,18 @@ namespace Photon.SocketServer.Tests
         public void RefusedAndFailedConnects()
         {
             using var local = new TestApplication();
-            using var refusing = NewRemote(r => null);
+            using var refusalHeld = new ManualResetEventSlim();
+            using var refusing = NewRemote(r =>
+            {
+                refusalHeld.Wait();
+                return null;
+            });
             using var remote = NewRemote();
             var peer = new TestOutboundPeer(local, Protocol.GpBinaryV18);
 
             Assert.True(peer.ConnectTcp(EndPoint(refusing.Port), "TestApp"));
             Assert.Throws<InvalidOperationException>(() => peer.ConnectTcp(EndPoint(refusing.Port), "TestApp"));
+            refusalHeld.Set();
             Assert.Equal("disconnected", peer.Next());
 
             Assert.True(peer.ConnectTcp(EndPoint(remote.Port), "TestApp"));
