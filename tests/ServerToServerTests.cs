@@ -91,7 +91,7 @@ namespace Photon.SocketServer.Tests
             using var refusalHeld = new ManualResetEventSlim();
             using var refusing = NewRemote(r =>
             {
-                refusalHeld.Wait();
+                refusalHeld.Wait(10000);
                 return null;
             });
             using var remote = NewRemote();
